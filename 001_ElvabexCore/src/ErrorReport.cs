@@ -217,7 +217,7 @@ namespace Elvabex.Core
 
         // One per installation, never a person: a random GUID made on first use and kept in
         // the data folder. What is sent is the GUID alone, never the machine name.
-        private static string InstallId()
+        internal static string InstallId()
         {
             string path = Path.Combine(Folders.Data, "install-id.txt");
             try

@@ -55,12 +55,15 @@ public static class SiteData
     static List<object> Pt(double[] p) => new() { R2(p[0]), R2(p[1]) };
 
     internal static T? Ask<T>(HttpMethod method, string path, Dictionary<string, object?>? body, int timeout,
-                              Func<object?, T?> parse, out string? error, bool needOk = true, HttpContent? content = null) where T : class
+                              Func<object?, T?> parse, out string? error, bool needOk = true, HttpContent? content = null,
+                              bool soft = false, bool allowGuestData = false) where T : class
     {
         try
         {
-            error = Client.Call(method, path, body, timeout, out var status, out var any, content);
+            if (!allowGuestData && !R3.SignedIn) { error = R3.SignInFirst; return null; }
+            error = R3.Call(method, path, body, timeout, out var status, out var any, content);
             if (error is not null) return null;                       // the surface already resolved what is wrong
+            if (soft && status == 404) { Log.Write($"site: {path} not on this site"); return null; }
             if (status != 200 || (needOk && !Json.Bool(any, "ok")))
             {
                 error = Json.Str(any, "error") ?? $"{Unusual} (HTTP {status})";

@@ -76,8 +76,8 @@ internal static class AiToolRun
                 offset = Itm.Decide(fixedOffset != null, Placement.Empty(db),
                     box == null ? null : new[] { (box[0] + box[2]) / 2, (box[1] + box[3]) / 2 }) switch
                 {
-                    Itm.Placement.Fixed => fixedOffset,
-                    Itm.Placement.Center => new double[2],
+                    Itm.Placement.Stored => fixedOffset,
+                    Itm.Placement.ViewCentre => new double[2],
                     _ => null
                 };
             }

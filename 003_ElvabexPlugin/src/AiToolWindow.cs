@@ -135,7 +135,7 @@ namespace Elvabex.Plugin
             Loaded += async (s, e) =>
             {
                 string err = null;
-                prices = await Task.Run(() => AiImage.Prices(ref err));
+                prices = await Task.Run(() => AiImage.Prices(out err));
                 if (prices == null) { Say(err, error: true); return; }
                 ShowCost();
                 Say(null);
@@ -187,9 +187,9 @@ namespace Elvabex.Plugin
             Say("שולח ל-ELVABEX… (עד דקה או שתיים" + (mode == "upscale" && tool.Id == "enhance" ? ", בהגדלה עד שלוש" : "") + ")");
             string err = null;
             var text = brief.Text;
-            if (tool.Id == "trace") Traced = await Task.Run(() => AiImage.Trace(png, sq, ref err));
-            else if (tool.Id == "enhance") Image = await Task.Run(() => AiImage.Enhance(png, sq, mode, ref err));
-            else Image = await Task.Run(() => AiImage.Restyle(png, sq, text, ref err));
+            if (tool.Id == "trace") Traced = await Task.Run(() => AiImage.Trace(png, sq, out err));
+            else if (tool.Id == "enhance") Image = await Task.Run(() => AiImage.Enhance(png, sq, mode, out err));
+            else Image = await Task.Run(() => AiImage.Restyle(png, sq, text, out err));
 
             Busy(false, null);
             if (Traced == null && Image == null) { Say(err, error: true); return; }
@@ -241,7 +241,7 @@ namespace Elvabex.Plugin
             var body = AiImage.SchemaBody(siteItm, text, model, asked, png, offset != null);
             Say("המודל מתכנן… (כמה דקות: הוא בודק את האתר, מתכנן ומתקן)");
             string err = null;
-            Schema = await Task.Run(() => AiImage.Schema(body, ref err));
+            Schema = await Task.Run(() => AiImage.Schema(body, out err));
 
             Busy(false, null);
             if (Schema == null) { Say(err, error: true); return; }

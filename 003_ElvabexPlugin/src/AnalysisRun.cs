@@ -39,7 +39,7 @@ internal static class AnalysisRun
             if (view != null) viewCentre = [(view[0] + view[2]) / 2, (view[1] + view[3]) / 2];
             var placement = Elvabex.Core.Itm.Decide(stored != null, Placement.Empty(db), viewCentre);
             var offset = placement == Elvabex.Core.Itm.Placement.Stored ? stored
-                         : placement == Elvabex.Core.Itm.Placement.Origin ? [0d, 0d]
+                         : placement == Elvabex.Core.Itm.Placement.ViewCentre ? [0d, 0d]
                          : null;
             if (offset == null)
             {
@@ -62,7 +62,7 @@ internal static class AnalysisRun
                 HeightLoop(doc, win.DefaultHeight);
             }
             if (win.Result == null) return;
-            var (notes, failed) = Draw(doc, win.Result, offset, placement == Elvabex.Core.Itm.Placement.Origin,
+            var (notes, failed) = Draw(doc, win.Result, offset, placement == Elvabex.Core.Itm.Placement.ViewCentre,
                 palette, win.OsmRoofs);
             if (win.BuildingsNote != null)
                 notes.Insert(1, win.BuildingsNote);

@@ -139,11 +139,11 @@ namespace Elvabex.Plugin
                 double[] view = Placement.ViewBox(ed);
                 double[] viewCentre = view == null ? null : new[] { (view[0] + view[2]) / 2, (view[1] + view[3]) / 2 };
                 var where = Itm.Decide(offset != null, Placement.Empty(db), viewCentre);
-                double[] offer = where == Itm.Placement.FromFile ? offset
+                double[] offer = where == Itm.Placement.Stored ? offset
                                : where == Itm.Placement.ViewCentre ? new double[2] : null;
                 // What the drawing's symbols are made of (01 §9.7).
                 string statedPalette = Placement.ReadPalette(db);
-                var picker = new PickerWindow(id, title, PluginApp.Dark(), offer, where != Itm.Placement.SiteOrigin,
+                var picker = new PickerWindow(id, title, PluginApp.Dark(), offer, where != Itm.Placement.Ask,
                     statedPalette,
                     (w, prompt) => Placement.PickPoint(ed, w, prompt),
                     (w) => Placement.PickPolyline(ed, w),

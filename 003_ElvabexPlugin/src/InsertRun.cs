@@ -164,7 +164,7 @@ internal static class InsertRun
 
         // AutoCAD cannot attach HEIC, TIFF pages beyond the first, EMF or WMF.
         var raw = path;
-        if (kind == InsertFile.Kind.Converted || frame > 0)
+        if (kind == InsertFile.Kind.Convert || frame > 0)
         {
             var png = ToPng(path, frame, db.Filename, out var why);
             if (png == null) { Say(why); return; }

@@ -115,12 +115,12 @@ static class ProjectPull
             Itm.Placement placement = Itm.Decide(offset != null, Placement.Empty(db), viewCentre);
             double[] haveOffset = placement switch
             {
-                Itm.Placement.Fresh => new double[2],
+                Itm.Placement.ViewCentre => new double[2],
                 Itm.Placement.Stored => offset,
                 _ => null,
             };
 
-            var window = new ProjectWindow(PluginApp.Dark(), haveOffset, placement != Itm.Placement.Held,
+            var window = new ProjectWindow(PluginApp.Dark(), haveOffset, placement != Itm.Placement.Ask,
                 (w, prompt) => Placement.PickPoint(ed, w, prompt))
             {
                 PresetProject = projectId,
@@ -139,7 +139,7 @@ static class ProjectPull
             {
                 Offset = effective,
                 // Only write it when there is a mark to remember.
-                WriteOffset = window.NewOffset != null || placement == Itm.Placement.Fresh,
+                WriteOffset = window.NewOffset != null || placement == Itm.Placement.ViewCentre,
                 Palette = palette,
                 // No bounding box still needs every table somewhere, and where the viewer
                 // is looking is the best answer there is.

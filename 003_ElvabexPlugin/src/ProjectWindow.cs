@@ -62,7 +62,7 @@ internal sealed class ProjectWindow : Window
         Loaded += async (_, _) =>
         {
             string? err = null;
-            var list = await Task.Run(() => ProjectData.Projects(ref err));
+            var list = await Task.Run(() => ProjectData.Projects(out err));
             if (list is null) { Say(err, true); return; }
             if (list.Count == 0) { Say("אין לך עדיין פרויקטים ב-ELVABEX.", true); return; }
             Say("");
@@ -90,7 +90,7 @@ internal sealed class ProjectWindow : Window
         items.Children.Clear(); boxes.Clear(); manifest = null; pull.IsEnabled = false;
         Busy(true, "בודק מה יש בפרויקט…");
         string? err = null;
-        var man = await Task.Run(() => ProjectData.Manifest(p.Id, ref err));
+        var man = await Task.Run(() => ProjectData.Manifest(p.Id, out err));
         Busy(false);
         if (!ReferenceEquals(projects.SelectedItem, p)) return;      // they picked another while this ran
         if (man is null)
@@ -192,7 +192,7 @@ internal sealed class ProjectWindow : Window
         var name = Path.GetFileName(path);
         Busy(true, "מעלה את " + name + "…");
         string? err = null;
-        var f = await Task.Run(() => ProjectData.Upload(p.Id, path, ref err));
+        var f = await Task.Run(() => ProjectData.Upload(p.Id, path, out err));
         Busy(false);
         if (f is null) { Say("ההעלאה נכשלה: " + err, true); return; }      // the server's own words
         Log.Write("upload: " + p.Id + " " + f.Size + " bytes");
@@ -218,7 +218,7 @@ internal sealed class ProjectWindow : Window
         Busy(true, "מושך…");
         string? err = null;
         var id = manifest.ProjectId;
-        var got = await Task.Run(() => ProjectData.Pull(id, keys, ref err));
+        var got = await Task.Run(() => ProjectData.Pull(id, keys, out err));
         Busy(false);
         if (got is null) { NewOffset = null; Say(err, true); return; }
         Pulled = got;

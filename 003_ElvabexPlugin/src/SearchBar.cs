@@ -299,7 +299,7 @@ internal sealed class SearchBox : UserControl
             busy = true;
             Say("מחפש…");
             string? err = null;
-            var answer = await Task.Run(() => Search.Find(q, null, ref err));
+            var answer = await Task.Run(() => Search.Find(q, null, out err));
             busy = false;
             if (answer == null) { Say(err!, error: true); return; }
             Show(answer);

@@ -99,7 +99,7 @@ namespace Elvabex.Plugin
             Loaded += async (_, _) =>
             {
                 string? err = null;
-                var catalog = await Task.Run(() => Stats.Variables(ref err));
+                var catalog = await Task.Run(() => Stats.Variables(out err));
                 if (catalog == null)
                 {
                     Say(err, true);
@@ -213,7 +213,7 @@ namespace Elvabex.Plugin
             }
             Busy(true, "מכין את המפה…");
             string? err = null;
-            var map = await Task.Run(() => Stats.Map(req, ref err));
+            var map = await Task.Run(() => Stats.Map(req, out err));
             Busy(false, "");
             if (map == null)
             {

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Elvabex.Plugin;
+using Elvabex.Core;
 
 namespace Elvabex.Core {
 
