@@ -12,7 +12,7 @@ public static class ProjectData {
   /// <summary>Active projects this surveyor may write to (the phone's picker): global projects only when
   /// they are the surveyor's own, listed after the rest.</summary>
   public static List<ProjectRef> Projects(out string error) =>
-    SiteData.Ask(HttpMethod.Get, "/api/core/projects", null, 30, ParseProjects, out error);
+    SiteData.Ask(HttpMethod.Get, "/api/core/projects", null, 30, ParseProjects, out error, needOk: false);
 
   /// <summary>What can be fetched into this session, one row per layer/profile (state lets the client
   /// explain an 'empty' answer instead of silently drawing nothing).</summary>

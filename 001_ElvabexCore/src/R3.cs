@@ -9,7 +9,7 @@ namespace Elvabex.Core;
 /// when set, else the production site.</summary>
 public static class R3
 {
-    public const string Production = "https://site.example";
+    const string Production = "https://site.example";
     public const string SignInFirst = "צריך להתחבר לחשבון ELVABEX קודם.";
     const string Offline = "אין חיבור לשרת של ELVABEX. בדקו את החיבור לאינטרנט.";
     const string Late = "השרת של ELVABEX לא ענה בזמן.";
@@ -27,7 +27,7 @@ public static class R3
     static string? token, email;
     static bool loaded;
 
-    public static string Site => (Environment.GetEnvironmentVariable("ELVABEX_SITE") ?? Production).TrimEnd('/');
+    static string Site => (Environment.GetEnvironmentVariable("ELVABEX_SITE") ?? Production).TrimEnd('/');
 
     /// <summary>A build pointed at another site than the production one.</summary>
     public static bool IsDevelop => Site != Production;

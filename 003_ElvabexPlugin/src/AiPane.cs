@@ -20,6 +20,11 @@ internal sealed class AiPane : UserControl
     private readonly TextBlock cost;
     private readonly RadioButton sonnet, opus;
     private readonly Button send, stop;
+    // Who answers: the ELVABEX server's assistant, or the person's own assistant CLI (AiLocal),
+    // whose state the chip shows.
+    private Provider provider = Provider.Elvabex;
+    private readonly StackPanel chip = new() { Margin = new Thickness(8, 0, 8, 4), Visibility = Visibility.Collapsed };
+    private readonly Button attach;
 
     public AiPane(bool dark)
     {
@@ -61,8 +66,10 @@ internal sealed class AiPane : UserControl
         };
         fresh.Click += (s, e) =>
         {
-            if (AiRun.Busy) return;
+            if (AiRun.Busy || AiLocal.Running) return;
             AiRun.Previous = null;
+            AiLocal.NewConversation();
+            OtherDrawings.NewConversation();
             chat.Children.Clear();
             cost.Text = "";
         };
@@ -70,6 +77,17 @@ internal sealed class AiPane : UserControl
 
         StackPanel head = new();
         head.Children.Add(top);
+        StackPanel tabs = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 0, 8, 4) };
+        foreach (var p in Enum.GetValues<Provider>())
+        {
+            var tab = Theme.Styled(new RadioButton { Content = LocalAi.Short(p), GroupName = "elvabex-ai-provider",
+                                                     IsChecked = p == provider, ToolTip = LocalAi.Label(p) }, "Seg");
+            tab.Checked += (s, e) => Choose(p);
+            tabs.Children.Add(tab);
+        }
+        head.Children.Add(tabs);
+        head.Children.Add(chip);
+        AiLocal.Pane = this;
 
         scroll = new ScrollViewer { Content = chat, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
@@ -87,6 +105,7 @@ internal sealed class AiPane : UserControl
         stop.Click += (s, e) =>
         {
             stop.IsEnabled = false;
+            if (AiLocal.Running) { AiLocal.Stop(); return; }
             AiRun.StopAsked = true;
             Say("עוצר אחרי הצעד הנוכחי…");
         };
@@ -102,6 +121,9 @@ internal sealed class AiPane : UserControl
                                  Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         bar.Children.Add(send);
         bar.Children.Add(stop);
+        attach = OtherDrawings.AttachButton(this);
+        attach.Visibility = Visibility.Collapsed;
+        bar.Children.Add(attach);
 
         StackPanel dock = new() { Margin = new Thickness(8) };
         dock.Children.Add(cost);
@@ -129,19 +151,60 @@ internal sealed class AiPane : UserControl
     private void Send()
     {
         string text = input.Text.Trim();
-        if (text.Length == 0 || AiRun.Busy) return;
-        if (!PluginApp.SignedIn()) { Say("עוזר ה-AI עובד אחרי התחברות לחשבון ELVABEX (כפתור SITE).", true); return; }
+        if (text.Length == 0 || AiRun.Busy || AiLocal.Running) return;
+        bool local = provider != Provider.Elvabex;
+        if (!local && !PluginApp.SignedIn()) { Say("עוזר ה-AI עובד אחרי התחברות לחשבון ELVABEX (כפתור SITE).", true); return; }
         string model = opus.IsChecked == true ? "opus" : "sonnet";
+        if (local) OtherDrawings.Said(text);
+        if (local && !AiLocal.Send(provider, text, model)) return;
 
         Bubble(text, "Card", "Text", HorizontalAlignment.Right);
         input.Clear();
         send.IsEnabled = false;
         stop.IsEnabled = true;
 
-        AiRun.Begin(text, model);
+        if (!local) AiRun.Begin(text, model);
+    }
+
+    /// <summary>A tab of the switcher: the ELVABEX assistant keeps its own path; a local one goes
+    /// through AiLocal, which checks it now and draws its state in the chip.</summary>
+    private void Choose(Provider p)
+    {
+        provider = p;
+        chip.Visibility = Visibility.Collapsed;
+        attach.Visibility = p == Provider.Elvabex ? Visibility.Collapsed : Visibility.Visible;
+        AiLocal.Chip = p == Provider.Elvabex ? null : chip;
+        if (p != Provider.Elvabex) AiLocal.Chosen(p);
+    }
+
+    /// <summary>The palette was opened: a local assistant looks at the machine (once).</summary>
+    public void Opened()
+    {
+        if (provider != Provider.Elvabex) AiLocal.Opened();
+    }
+
+    /// <summary>Text added at the end of the input box, the caret after it.</summary>
+    public void AppendInput(string text)
+    {
+        input.AppendText(text);
+        input.CaretIndex = input.Text.Length;
+        FocusInput();
     }
 
     public void Ai(string text) => Bubble(text, "Field", "Text", HorizontalAlignment.Left);
+
+    /// <summary>A card in the conversation (a proposed command with its save button).</summary>
+    public void Card(UIElement content)
+    {
+        Border border = new()
+        {
+            Child = content, Padding = new Thickness(10, 6, 10, 6), CornerRadius = new CornerRadius(8),
+            Margin = new Thickness(0, 2, 0, 6), BorderThickness = new Thickness(1),
+        };
+        border.SetResourceReference(Border.BackgroundProperty, "Field");
+        border.SetResourceReference(Border.BorderBrushProperty, "Line");
+        Add(border);
+    }
 
     public void Steps(IEnumerable<string> steps) => Line("• " + string.Join(" · ", steps), "Dim");
 

@@ -84,7 +84,7 @@ internal static class AnalysisRun
     /// and the failed-hatch count.</summary>
     internal static (List<string> Notes, int Failed) Draw(
         Autodesk.AutoCAD.ApplicationServices.Document doc, AnalysisResult res, double[] offset,
-        bool writeOffset, string palette, bool osmRoofs)
+        bool writeOffset, string palette, bool osmRoofs = false)
     {
         var db = doc.Database;
         var answer = res.Answer;

@@ -26,7 +26,7 @@ internal static class CategoryBar
     ];
 
     static string Name(string id) =>
-        Array.Find(SiteData.Themes, t => t.id == id).name ?? id;
+        Array.Find(SiteData.Themes, t => t.Id == id).Title ?? id;
     static readonly List<(string icon, RibbonButton btn)> made = [];
 
     public static RibbonPanel Panel()

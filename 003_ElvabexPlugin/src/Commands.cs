@@ -33,6 +33,30 @@ namespace Elvabex.Plugin
         // The aerial photographs.
         [CommandMethod("ELVABEX", "ELVABEX_AERIAL", CommandFlags.Modal)]
         public void Aerial() { ImportBar.Run("aerial"); }
+
+        // The SITE layer categories and the statistical map (CategoryBar).
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_PROJECT", CommandFlags.Modal)]
+        public void SiteProject() { CategoryBar.Run("project"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_PLANNING", CommandFlags.Modal)]
+        public void SitePlanning() { CategoryBar.Run("planning"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_CADASTRE", CommandFlags.Modal)]
+        public void SiteCadastre() { CategoryBar.Run("cadastre"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_TRANSPORT", CommandFlags.Modal)]
+        public void SiteTransport() { CategoryBar.Run("transport"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_INFRA", CommandFlags.Modal)]
+        public void SiteInfra() { CategoryBar.Run("infra"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_NATURE", CommandFlags.Modal)]
+        public void SiteNature() { CategoryBar.Run("nature"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_PUBLIC", CommandFlags.Modal)]
+        public void SitePublic() { CategoryBar.Run("public"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_TOPO", CommandFlags.Modal)]
+        public void SiteTopo() { CategoryBar.Run("topo"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_BACKGROUND", CommandFlags.Modal)]
+        public void SiteBackground() { CategoryBar.Run("background"); }
+        [CommandMethod("ELVABEX", "ELVABEX_SITE_ANALYSIS", CommandFlags.Modal)]
+        public void SiteAnalysis() { CategoryBar.Run("analysis"); }
+        [CommandMethod("ELVABEX", "ELVABEX_STATS_MAP", CommandFlags.Modal)]
+        public void StatsMap() { StatsMapRun.Run(null); }
     }
 
     // ── The Import tab's bar ──────────────────────────────────────────

@@ -231,7 +231,7 @@ internal static class ElementsDb
     }
 
     /// <summary>A host layer for the elements.</summary>
-    public static ObjectId Layer(Transaction tr, Database db, string name, string? hex)
+    public static ObjectId Layer(Transaction tr, Database db, string name, string? hex = null)
     {
         var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
         if (lt.Has(name)) return lt[name];

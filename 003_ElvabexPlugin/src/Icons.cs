@@ -148,7 +148,7 @@ internal static class Icons
     /// KeyNotFoundException from the dictionary lookup rather than returning a blank image as Line
     /// does. px must be positive for the bitmap to be created.
     /// </summary>
-    public static BitmapSource Render(string icon, bool dark, int px)
+    public static BitmapSource Render(string icon, bool dark, int px = 16)
     {
         var art = Arts[icon];
         // Recomputed on every call from the dark flag, so after a theme switch callers only need

@@ -13,7 +13,7 @@ namespace Elvabex.Plugin;
 /// </summary>
 internal static class Msg
 {
-    public static MessageBoxResult Show(string text, string caption,
+    public static MessageBoxResult Show(string text, string caption = "ELVABEX",
         MessageBoxButton buttons = MessageBoxButton.OK,
         MessageBoxImage icon = MessageBoxImage.None,
         MessageBoxResult def = MessageBoxResult.None,

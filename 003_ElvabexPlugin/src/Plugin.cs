@@ -202,6 +202,7 @@ namespace Elvabex.Plugin
                 }
                 set.Visible = true;
                 pane!.FocusInput();
+                pane.Opened();
             }
             catch (Exception ex) { Log.Write("ELVABEX_AI failed: " + ex); ErrorReport.Send("elvabex", "ELVABEX_AI", ex.ToString()); }
         }

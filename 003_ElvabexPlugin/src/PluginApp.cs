@@ -23,6 +23,7 @@ public class PluginApp : IExtensionApplication
             Log.Write($"start: plugin ELVABEX 0.10.4, AutoCAD {Application.Version}, .NET {Environment.Version}");
             Ribbon.Install();
             SearchBar.HookShortcut();
+            MyTools.Init();
         }
         catch (Exception ex) { Log.Write("start failed: " + ex); ErrorReport.Send("elvabex", "start", ex.ToString()); }
     }

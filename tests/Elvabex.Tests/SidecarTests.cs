@@ -8,11 +8,13 @@ namespace Elvabex.Tests;
 /// <summary>The built sidecar, run as the assistant CLI runs it, against a BridgeServer in the test.</summary>
 public class SidecarTests
 {
+    /// <summary>The sidecar the build placed beside the plug-in (bin/&lt;config&gt;/mcp).</summary>
     static string SidecarDll()
     {
-        var bin = new DirectoryInfo(AppContext.BaseDirectory);          // tests/Elvabex.Tests/bin/<config>/<tfm>/
-        var config = bin.Parent!.Name;
-        return Path.Combine(bin.Parent.Parent!.Parent!.Parent!.Parent!.FullName, "003_ElvabexPlugin", "bin", config, "mcp", "Elvabex.Mcp.dll");
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir!.FullName, "Elvabex.sln"))) dir = dir.Parent;
+        return Directory.GetFiles(Path.Combine(dir.FullName, "003_ElvabexPlugin", "bin"), "Elvabex.Mcp.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
     }
 
     /// <summary>Starts the sidecar for the bridge and the token, sends the lines, and returns its answers.</summary>

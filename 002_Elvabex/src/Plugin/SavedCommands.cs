@@ -126,6 +126,33 @@ namespace Elvabex.Plugin
         }
 
         /// <summary>
+        /// The assistant's saved-command tools. my_commands lists the saved commands; propose_command
+        /// checks the code and shows it in the pane with a "שמור כפקודה" button, and nothing is saved
+        /// before the person clicks it.
+        /// </summary>
+        public static object Tool(string name, Dictionary<string, object> args)
+        {
+            if (name == "my_commands")
+                return MyTools.List().Select(t => (object)Elvabex.Core.Json.Obj("name", t.Name, "explanation", t.Explanation, "loads", t.Intact)).ToList();
+            string cmd = Elvabex.Core.Json.Str(args, "name"), lisp = Elvabex.Core.Json.Str(args, "lisp"), explanation = Elvabex.Core.Json.Str(args, "explanation");
+            string why = Elvabex.Core.Lisp.Check(cmd, lisp) ?? (MyTools.AcadHas(cmd) ? cmd.ToUpperInvariant() + " is an AutoCAD command: choose another name" : null);
+            if (why != null) throw new Elvabex.Core.ToolFailed("Refused: " + why);
+            var card = new StackPanel();
+            card.Children.Add(new TextBlock { Text = cmd.ToUpperInvariant(), FontFamily = Theme.Mono, FontWeight = FontWeights.SemiBold, FlowDirection = FlowDirection.LeftToRight, HorizontalAlignment = HorizontalAlignment.Right });
+            card.Children.Add(new TextBlock { Text = explanation, TextWrapping = TextWrapping.Wrap, FontSize = 12 });
+            card.Children.Add(new TextBox { Text = lisp, IsReadOnly = true, FontFamily = Theme.Mono, FontSize = 12, FlowDirection = FlowDirection.LeftToRight, TextWrapping = TextWrapping.Wrap, MaxHeight = 200, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 4, 0, 0) });
+            Button save = null;
+            save = Act("שמור כפקודה", () =>
+            {
+                try { var t = MyTools.Save(cmd, lisp, explanation); save.IsEnabled = false; AiLocal.Pane.Say("הפקודה " + t.Name + " נשמרה, ועובדת מעכשיו בכל שרטוט.", false); }
+                catch (System.Exception ex) { AiLocal.Pane.Say("השמירה לא הצליחה: " + ex.Message, true); }
+            });
+            card.Children.Add(save);
+            AiLocal.Pane.Card(card);
+            return "Shown to the person with a \"שמור כפקודה\" button. Nothing is saved until they click it; then " + cmd.ToUpperInvariant() + " works in every drawing.";
+        }
+
+        /// <summary>
         /// Builds a uniformly sized button that calls the given action on each click.
         /// </summary>
         private static Button Act(string text, System.Action a)
