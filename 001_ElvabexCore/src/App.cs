@@ -243,6 +243,10 @@ namespace Elvabex.Core
                 && l != AcadNames.AttributionLayer && l != AcadNames.TablesLayer
                 && l != SheetLayer).Distinct().ToList();
 
+        /// <summary>The legend's rows: each legend layer's name as the legend shows it (Key) and the layer (Value).</summary>
+        public static List<KeyValuePair<string, string>> LegendRows(IEnumerable<string> layers) =>
+            LegendLayers(layers).Select(l => new KeyValuePair<string, string>(LegendName(l), l)).ToList();
+
         /// <summary>
         /// Carries the same prefix as the program's own layers, which is why LegendLayers has to
         /// exclude it by name.

@@ -2,6 +2,7 @@ using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Elvabex.Core;
+using Exception = System.Exception;
 
 namespace Elvabex.Plugin;
 

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using Elvabex.Core;
+using Exception = System.Exception;
 
 namespace Elvabex.Plugin;
 

@@ -172,7 +172,7 @@ internal static class SheetDb
 
 		const double swatch = 6, col = 1, pitch = 3.5;
 		// ELVABEX's own layers lead the list, the rest follow by name.
-		var keys = Sheet.LegendLayers(visible.Keys.OrderBy(k => !k.StartsWith("ELVABEX-", StringComparison.Ordinal)).ThenBy(k => k, StringComparer.Ordinal));
+		var keys = Sheet.LegendRows(visible.Keys.OrderBy(k => !k.StartsWith("ELVABEX-", StringComparison.Ordinal)).ThenBy(k => k, StringComparer.Ordinal));
 		double[] head = { p.Legend[2], p.Legend[3] - 2 };
 		Text(tr, db, ps, sheet, style, "מקרא", head, 3.0);
 		if (keys.Count == 0)

@@ -17,7 +17,9 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static Version Version { get; } = new(1, 0);
 
-        public static Autodesk.AutoCAD.Windows.Window MainWindow { get; } = new();
+        // Made on each read, and PreTranslateMessage holds no handlers: no WPF type is loaded with
+        // this class, so it runs where WPF does not.
+        public static Autodesk.AutoCAD.Windows.Window MainWindow => new();
 
         /// <summary>The system variables, by name; a name not in the table reads as null.</summary>
         public static readonly Dictionary<string, object> SystemVariables = new(StringComparer.OrdinalIgnoreCase)
@@ -40,7 +42,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static event EventHandler Idle;
         public static event EventHandler<SystemVariableChangedEventArgs> SystemVariableChanged;
-        public static event EventHandler<PreTranslateMessageEventArgs> PreTranslateMessage;
+        public static event EventHandler<PreTranslateMessageEventArgs> PreTranslateMessage { add { } remove { } }
     }
 }
 

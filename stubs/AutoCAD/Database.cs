@@ -3,6 +3,7 @@
 // (Wblock, Insert, WblockCloneObjects) copy the objects themselves. A drawing saved with SaveAs is
 // kept for this process under its path (a short note is written to the file), and ReadDwgFile
 // reads only such a drawing back; any other file is refused.
+using System.IO;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
@@ -53,6 +54,11 @@ public sealed class Database : IDisposable
     public bool LineWeightDisplay { get; set; }
     public Point3d Insbase { get; set; }
     public System.Drawing.Bitmap ThumbnailBitmap => null;
+    public string Filename { get; private set; } = "";
+    public string FingerprintGuid { get; private set; } = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+
+    /// <summary>Nothing to do: the extents are measured each time they are read.</summary>
+    public void UpdateExt(bool findExtentsFromScratch) { }
 
     // The layout that is current: "Model" or a paper layout's name.
     internal string CurrentLayout = "Model";
@@ -168,6 +174,7 @@ public sealed class Database : IDisposable
         target.LineWeightDisplay = LineWeightDisplay;
         target.Insbase = Insbase;
         target.CurrentLayout = CurrentLayout;
+        target.FingerprintGuid = FingerprintGuid;
     }
 
     public void SaveAs(string fileName, DwgVersion version)
@@ -177,6 +184,7 @@ public sealed class Database : IDisposable
         CopyAllInto(copy);
         File.WriteAllText(path, "A drawing of the CAD stand-in, kept in memory by the process that saved it.\n");
         Saved[path] = copy;
+        Filename = path;
     }
 
     public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
@@ -186,7 +194,11 @@ public sealed class Database : IDisposable
         if (!Saved.TryGetValue(path, out var saved))
             throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "the CAD stand-in reads only drawings it saved itself: " + path);
         saved.CopyAllInto(this);
+        Filename = path;
     }
+
+    /// <summary>As ReadDwgFile: only a drawing this stand-in saved.</summary>
+    public void DxfIn(string fileName, string logFilename) => ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, true, "");
 
     public void CloseInput(bool closeFile) { }
 
@@ -228,6 +240,14 @@ public sealed class Database : IDisposable
             if (src.Object is SymbolTableRecord) c.Id(src);
             else c.Copy(src, id);
         }
+    }
+
+    /// <summary>Copies the entities into the owner block of the same database (attributes with them).</summary>
+    public void DeepCloneObjects(ObjectIdCollection objectIds, ObjectId owner, IdMapping idMap, bool deferXlation)
+    {
+        var c = new Copier(this, this, idMap.map, whole: false);
+        foreach (var src in objectIds)
+            if (!idMap.map.ContainsKey(src)) c.Copy(src, owner);
     }
 
     public ObjectId AttachXref(string fileName, string blockName) => Xref(fileName, blockName);

@@ -211,7 +211,8 @@ public class DBDictionary : DBObject, IEnumerable
 
     private IEnumerable<DBDictionaryEntry> Live() => entries.Where(e => !e.Value.IsErased);
     private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-    public IEnumerator GetEnumerator() => Live().ToList().GetEnumerator();
+    public IEnumerator<DBDictionaryEntry> GetEnumerator() => Live().ToList().GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     internal override string DxfName => "DICTIONARY";
 
     internal override void Relink(Copier c)
@@ -250,7 +251,8 @@ public abstract class SymbolTable : DBObject, IEnumerable
     private ObjectId Find(string name) =>
         records.FirstOrDefault(r => !r.IsErased && string.Equals(((SymbolTableRecord)r.Object).Name, name, StringComparison.OrdinalIgnoreCase));
 
-    public IEnumerator GetEnumerator() => records.Where(r => !r.IsErased).ToList().GetEnumerator();
+    public IEnumerator<ObjectId> GetEnumerator() => records.Where(r => !r.IsErased).ToList().GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
     internal override void Relink(Copier c)
     {
@@ -324,7 +326,8 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
         return id;
     }
 
-    public IEnumerator GetEnumerator() => entities.Where(e => !e.IsErased).ToList().GetEnumerator();
+    public IEnumerator<ObjectId> GetEnumerator() => entities.Where(e => !e.IsErased).ToList().GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
     /// <summary>The references to this block anywhere in its database.</summary>
     public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>
@@ -457,7 +460,8 @@ public sealed class IdMapping
 }
 
 /// <summary>Copies objects from one database into another. A named record (layer, style, block...)
-/// the target already has is used as it is; any other object reached is copied with it.</summary>
+/// the target already has is used as it is; any other object reached is copied with it. Within one
+/// database only the objects the copies own (attributes, extension dictionaries) are copied too.</summary>
 internal sealed class Copier
 {
     private readonly Database from, to;
@@ -475,6 +479,7 @@ internal sealed class Copier
         if (map.TryGetValue(src, out var done)) return done;
         if (whole) return ObjectId.Null;
         var o = src.Object;
+        if (from == to && !map.ContainsKey(o.owner)) return src;   // within one database only what the copies own is copied
         if (o is SymbolTableRecord r && to.TableFor(r) is { } table)
         {
             if (table.Has(r.Name)) return map[src] = table[r.Name];
@@ -503,6 +508,19 @@ internal sealed class Copier
 }
 
 // ---- services ---------------------------------------------------------------------------------
+
+public static class UnitsConverter
+{
+    private static double Metres(UnitsValue u) => u switch
+    {
+        UnitsValue.Inches => 0.0254, UnitsValue.Feet => 0.3048, UnitsValue.Millimeters => 0.001,
+        UnitsValue.Centimeters => 0.01, UnitsValue.Kilometers => 1000, _ => 1,
+    };
+
+    /// <summary>What a length in the first unit is multiplied by to be in the second; 1 when either is undefined.</summary>
+    public static double GetConversionFactor(UnitsValue from, UnitsValue to) =>
+        from == UnitsValue.Undefined || to == UnitsValue.Undefined ? 1 : Metres(from) / Metres(to);
+}
 
 public static class HostApplicationServices
 {

@@ -3,6 +3,7 @@
 // Text extents are estimated from the character count (0.6 of the height a character).
 using System.Collections;
 using Autodesk.AutoCAD.Colors;
+using System.IO;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
@@ -539,7 +540,8 @@ public sealed class AttributeCollection : IEnumerable
         return id;
     }
 
-    public IEnumerator GetEnumerator() => ids.Where(id => !id.IsErased).ToList().GetEnumerator();
+    public IEnumerator<ObjectId> GetEnumerator() => ids.Where(id => !id.IsErased).ToList().GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public class BlockReference : Entity

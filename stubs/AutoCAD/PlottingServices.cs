@@ -1,6 +1,7 @@
 // A plain stand-in of the CAD host's plotting API for this project (not the real thing): a plot
 // to a file writes a blank white PNG of the media's pixel size (read from the media name, e.g.
 // XGA_(1024.00_x_768.00_Pixels)); nothing is drawn on it.
+using System.IO;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
