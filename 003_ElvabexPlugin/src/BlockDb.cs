@@ -15,7 +15,7 @@ internal static class BlockDb
 {
     public const string HeightBlock = "ELVABEX-גובה מבנה";
 
-    // Moves the drawn entities into a new block, named after the result and its kind, whose base
+    // Moves the drawn entities into a new block, named by Analysis.BlockName, whose base
     // point is the given point (the lower-left corner of what was drawn when none is given), and
     // puts one reference of it where they were, on the layer of the first. Returns the block's
     // name, or null when there was nothing to gather.
@@ -27,8 +27,7 @@ internal static class BlockDb
             var ents = ids.Select(id => (Entity)tr.GetObject(id, OpenMode.ForWrite)).ToList();
             var at = basePoint != null ? new Point3d(basePoint[0], basePoint[1], 0) : Corner(ents);
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
-            string stem = AcadNames.LayerName(name + " - " + kind), block = stem;
-            for (int n = 2; bt.Has(block); n++) block = stem + " " + n;      // a second run keeps the first
+            string block = Analysis.BlockName(name, bt.Has, kind);          // a second run keeps the first
             var def = new BlockTableRecord { Name = block, Origin = Point3d.Origin, Comments = "ELVABEX: " + kind };
             bt.Add(def);
             tr.AddNewlyCreatedDBObject(def, true);

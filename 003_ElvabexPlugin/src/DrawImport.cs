@@ -392,7 +392,7 @@ internal static class DrawImport
             var lr = (A.LayerTableRecord)c.Tr.GetObject(id, A.OpenMode.ForRead);
             var desc = lr.Description ?? "";
             if (!desc.StartsWith("ELVABEX:", StringComparison.Ordinal)) continue;   // not ours
-            var parts = desc[5..].Split(':');
+            var parts = desc["ELVABEX:".Length..].Split(':');
             var st = cat.Layer(parts[0])?.For(palette);
             var hex = parts.Length > 1 ? parts[1] : "";
             var colour = hex == "fill" ? st?.Fill : st?.Stroke;

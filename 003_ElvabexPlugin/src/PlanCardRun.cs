@@ -84,7 +84,7 @@ internal static class PlanCardRun
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(png)!);
             System.IO.File.WriteAllBytes(png, im.Bytes);
             var pos = Itm.FromItm(im.Frame[0], shift);
-            RasterDb.Attach(db, png, new[] { pos, im.Frame[1], im.Frame[2] }, AcadNames.LayerName("ממ״ג תמונות"), true);
+            RasterDb.Attach(db, png, new[] { pos, im.Frame[1], im.Frame[2] }, "ממ״ג תמונות", true);
         }
 
         var o0 = Itm.FromItm(new[] { box[0], box[1] }, shift);

@@ -7,7 +7,6 @@ public enum ColorMethod
     ByBlock = 0xC1,
     ByColor = 0xC2,
     ByAci = 0xC3,
-    None = 0xC8,
 }
 
 /// <summary>A colour: ByLayer, ByBlock, an index colour (ACI) or a true colour.</summary>
@@ -46,14 +45,11 @@ public sealed class Color
 
     public short ColorIndex => ColorMethod != ColorMethod.ByColor ? index
         : Basic.OrderBy(c => (c.R - Red) * (c.R - Red) + (c.G - Green) * (c.G - Green) + (c.B - Blue) * (c.B - Blue)).First().Index;
-
-    public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
 }
 
 public enum TransparencyMethod
 {
     ByLayer = 0,
-    ByBlock = 1,
     ByAlpha = 2,
 }
 

@@ -114,7 +114,7 @@ public sealed class Database : IDisposable
         var bt = (BlockTable)BlockTableId.Object;
         var btr = new BlockTableRecord { Name = blockName };
         var btrId = bt.Add(btr);
-        var lo = new Layout { LayoutName = name, TabOrder = tabOrder, BlockTableRecordId = btrId };
+        var lo = new Layout { LayoutName = name, TabOrder = tabOrder, BlockTableRecordId = btrId, ModelType = blockName == BlockTableRecord.ModelSpace };
         var id = ((DBDictionary)LayoutDictionaryId.Object).SetAt(name, lo);
         btr.LayoutId = id;
         return id;

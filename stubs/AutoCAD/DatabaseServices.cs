@@ -1,8 +1,7 @@
 // A plain stand-in of the CAD host's database API for this project (not the real thing). A Database
 // holds its objects in memory by handle; an ObjectId is a reference to one of them. Transactions
-// hand the objects out and keep every change at once: Commit, Abort and Dispose change nothing.
-// Files are this stand-in's own: SaveAs writes a drawing as JSON and ReadDwgFile reads such a file
-// back; a real drawing file is refused.
+// hand the objects out and keep every change at once: Commit and Dispose change nothing. Files:
+// see Database.cs.
 using System.Collections;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
@@ -107,11 +106,9 @@ public class DBObject : IDisposable
     public Handle Handle => new(handle);
     public ObjectId OwnerId => owner;
     public bool IsErased => erased;
-    public ObjectId ExtensionDictionary { get; internal set; }
 
     public void Erase() => erased = true;
     public void UpgradeOpen() { }
-    public void DowngradeOpen() { }
     public void Dispose() { }
 
     internal virtual string DxfName => GetType().Name.ToUpperInvariant();
@@ -141,12 +138,6 @@ public class DBObject : IDisposable
         return g == null ? null : new ResultBuffer(g.ToArray());
     }
 
-    public void CreateExtensionDictionary()
-    {
-        if (!ExtensionDictionary.IsNull) return;
-        ExtensionDictionary = Need().Add(new DBDictionary(), ObjectId);
-    }
-
     internal Database Need() => database ?? throw new Runtime.Exception(ErrorStatus.NoDatabase);
 
     // A copy for another database: the fields copied, then the references and lists re-pointed.
@@ -162,7 +153,6 @@ public class DBObject : IDisposable
     internal virtual void Relink(Copier c)
     {
         owner = c.Id(owner);
-        ExtensionDictionary = c.Id(ExtensionDictionary);
     }
 }
 
@@ -201,7 +191,7 @@ public class DBDictionary : DBObject, IEnumerable
         return id;
     }
 
-    public void Remove(string key) => entries.RemoveAll(e => Same(e.Key, key));
+    internal void Remove(string key) => entries.RemoveAll(e => Same(e.Key, key));
 
     internal void Rename(string from, string to)
     {
@@ -316,7 +306,7 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
     public bool IsLayout => !LayoutId.IsNull;
     public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
     public bool IsFromExternalReference { get; internal set; }
-    public string PathName { get; internal set; } = "";
+    internal string PathName = "";
     public System.Drawing.Bitmap PreviewIcon => null;
 
     public ObjectId AppendEntity(Entity entity)
@@ -392,9 +382,8 @@ public sealed class DrawOrderTable : DBObject
 public sealed class Group : DBObject
 {
     internal List<ObjectId> members = new();
-    public string Description { get; set; }
-    public bool Selectable { get; set; }
-    public Group(string description, bool selectable) { Description = description; Selectable = selectable; }
+    internal readonly string Description;
+    public Group(string description, bool selectable) { Description = description; }
     public void Append(ObjectIdCollection ids) => members.AddRange(ids);
 
     internal override void Relink(Copier c)
@@ -432,7 +421,6 @@ public class Transaction : IDisposable
     public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
 
     public void Commit() { }
-    public void Abort() { }
     public void Dispose() { }
 }
 
@@ -461,7 +449,7 @@ public sealed class IdMapping
 
 /// <summary>Copies objects from one database into another. A named record (layer, style, block...)
 /// the target already has is used as it is; any other object reached is copied with it. Within one
-/// database only the objects the copies own (attributes, extension dictionaries) are copied too.</summary>
+/// database only the objects the copies own (attributes) are copied too.</summary>
 internal sealed class Copier
 {
     private readonly Database from, to;
@@ -522,9 +510,16 @@ public static class UnitsConverter
         from == UnitsValue.Undefined || to == UnitsValue.Undefined ? 1 : Metres(from) / Metres(to);
 }
 
+/// <summary>The working database: the one set, else the active document's.</summary>
 public static class HostApplicationServices
 {
-    public static Database WorkingDatabase { get; set; }
+    private static Database working;
+
+    public static Database WorkingDatabase
+    {
+        get => working ?? ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
+        set => working = value;
+    }
 }
 
 public static class SymbolUtilityServices

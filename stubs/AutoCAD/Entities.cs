@@ -315,7 +315,6 @@ public class DBText : Entity
     public string TextString { get; set; } = "";
     public double Height { get; set; }
     public double Rotation { get; set; }
-    public double WidthFactor { get; set; } = 1;
     public ObjectId TextStyleId { get; set; }
     public TextHorizontalMode HorizontalMode { get; set; }
     public TextVerticalMode VerticalMode { get; set; }
@@ -335,7 +334,7 @@ public class DBText : Entity
     {
         get
         {
-            var w = 0.6 * Height * WidthFactor * TextString.Length;
+            var w = 0.6 * Height * TextString.Length;
             double fx = HorizontalMode switch
             {
                 TextHorizontalMode.TextCenter or TextHorizontalMode.TextMid => 0.5,
@@ -390,7 +389,6 @@ public sealed class AttributeReference : DBText
         TextString = definition.TextString;
         Height = definition.Height;
         Rotation = definition.Rotation;
-        WidthFactor = definition.WidthFactor;
         TextStyleId = definition.TextStyleId;
         HorizontalMode = definition.HorizontalMode;
         VerticalMode = definition.VerticalMode;
@@ -633,10 +631,7 @@ public sealed class Row { public double Height { get; set; } = 1; }
 
 public sealed class CellRange
 {
-    public int TopRow { get; }
-    public int LeftColumn { get; }
-    public int BottomRow { get; }
-    public int RightColumn { get; }
+    internal readonly int TopRow, LeftColumn, BottomRow, RightColumn;
     private CellRange(int top, int left, int bottom, int right) { TopRow = top; LeftColumn = left; BottomRow = bottom; RightColumn = right; }
     public static CellRange Create(Table table, int topRow, int leftColumn, int bottomRow, int rightColumn) =>
         new(topRow, leftColumn, bottomRow, rightColumn);
@@ -739,12 +734,9 @@ public sealed class RasterImageDef : DBObject
     private const string Dictionary = "ACAD_IMAGE_DICT";
 
     public string SourceFileName { get; set; } = "";
-    public bool IsLoaded { get; private set; }
-
     public void Load()
     {
         if (!File.Exists(SourceFileName)) throw new Runtime.Exception(ErrorStatus.FileNotFound, SourceFileName);
-        IsLoaded = true;
     }
 
     public static ObjectId GetImageDictionary(Database database)

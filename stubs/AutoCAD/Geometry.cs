@@ -7,10 +7,7 @@ public readonly struct Point2d
     public double X { get; }
     public double Y { get; }
     public Point2d(double x, double y) { X = x; Y = y; }
-    public static Point2d Origin => new(0, 0);
     public double DistanceTo(Point2d p) => Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y));
-    public static Point2d operator +(Point2d p, Vector2d v) => new(p.X + v.X, p.Y + v.Y);
-    public static Vector2d operator -(Point2d a, Point2d b) => new(a.X - b.X, a.Y - b.Y);
     public override string ToString() => FormattableString.Invariant($"({X},{Y})");
 }
 
@@ -38,9 +35,7 @@ public readonly struct Vector2d
     public double X { get; }
     public double Y { get; }
     public Vector2d(double x, double y) { X = x; Y = y; }
-    public static Vector2d XAxis => new(1, 0);
     public static Vector2d YAxis => new(0, 1);
-    public double Length => Math.Sqrt(X * X + Y * Y);
 }
 
 public readonly struct Vector3d
@@ -55,11 +50,8 @@ public readonly struct Vector3d
     public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
     public Vector3d GetNormal() { var l = Length; return l == 0 ? this : new(X / l, Y / l, Z / l); }
     public Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-    public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
     public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
     public static Vector3d operator *(double s, Vector3d v) => new(s * v.X, s * v.Y, s * v.Z);
-    public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
 }
 
 public readonly struct Scale3d

@@ -6,7 +6,6 @@ namespace Autodesk.AutoCAD.Runtime;
 public enum CommandFlags
 {
     Modal = 0,
-    Transparent = 1,
     UsePickSet = 2,
     Session = 0x200000,
     NoHistory = 0x10000,
@@ -36,7 +35,6 @@ public interface IExtensionApplication
 
 public enum ErrorStatus
 {
-    OK = 0,
     NotApplicable,
     InvalidInput,
     InvalidExtents,
