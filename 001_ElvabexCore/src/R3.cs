@@ -73,12 +73,10 @@ public static class R3
         return null;
     }
 
-    /// <summary>Signs in with the password or the code sent by mail. Null on success, else the Hebrew reason.</summary>
-    public static string? SignIn(string email, string? password, string? code = null)
+    /// <summary>Signs in with the account's password. Null on success, else the Hebrew reason.</summary>
+    public static string? SignIn(string email, string password)
     {
-        var body = Json.Obj("email", email);
-        if (code != null) body["code"] = code; else body["password"] = password;
-        var error = Call(HttpMethod.Post, "/api/auth/signin", body, 30, out int status, out object? v);
+        var error = Call(HttpMethod.Post, "/api/auth/signin", Json.Obj("email", email, "password", password), 30, out int status, out object? v);
         if (error != null) return error;
         if (status != 200 || Json.Str(v, "token") == null) return Json.Str(v, "error") ?? "ההתחברות נכשלה (HTTP " + status + ")";
         Keep(Json.Str(v, "token"), Json.Str(v, "email") ?? email);
