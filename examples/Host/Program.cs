@@ -24,7 +24,8 @@ foreach (var type in types)
     if (typeof(IExtensionApplication).IsAssignableFrom(type) && !type.IsAbstract)
         ((IExtensionApplication)Activator.CreateInstance(type)!).Initialize();
 }
-Console.WriteLine($"host: {commands.Count} commands of {plugin.GetName().Name} loaded");
+Console.WriteLine($"host: {commands.Count} commands of {plugin.GetName().Name} loaded; ribbon tabs: " +
+    string.Join(", ", Autodesk.Windows.ComponentManager.Ribbon.Tabs.Select(t => $"{t.Id} ({t.Panels.Count} panels)")));
 
 string? line;
 while ((line = Console.ReadLine()) != null) Editor.Answers.Enqueue(line);

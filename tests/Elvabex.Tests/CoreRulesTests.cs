@@ -8,7 +8,7 @@ namespace Elvabex.Tests;
 /// body, the coordinate frame, the grid to WGS84, picture alignment and error-report scrubbing.</summary>
 public class CoreRulesTests
 {
-    // ----- OtherFile.Normalize -----------------------------------------------------------------
+    // ----- OtherFile.Normalize
 
     [Theory]
     [InlineData("  ", "no path")]
@@ -38,7 +38,7 @@ public class CoreRulesTests
         Assert.EndsWith(tail, full);                      // Windows gives it whole; elsewhere it stays a relative name
     }
 
-    // ----- Lisp.Check ---------------------------------------------------------------------------
+    // ----- Lisp.Check
 
     [Fact]
     public void Check_accepts_one_defun_of_plain_drafting_code()
@@ -78,7 +78,7 @@ public class CoreRulesTests
         Assert.Contains(why, Lisp.Check(name, code));
     }
 
-    // ----- Shp ----------------------------------------------------------------------------------
+    // ----- Shp
 
     static double[] P(double x, double y) => new[] { x, y };
 
@@ -169,7 +169,7 @@ public class CoreRulesTests
             Shp.FieldNames(new[] { "name", "Name", "שם", "very_long_field", "VERY_LONG_FIELD2", "9lives" }));
     }
 
-    // ----- SiteData.Body ------------------------------------------------------------------------
+    // ----- SiteData.Body
 
     [Fact]
     public void Body_rounds_the_bbox_to_a_centimetre_and_it_wins_over_a_polygon()
@@ -197,7 +197,7 @@ public class CoreRulesTests
             + "\"options\":{\"approved_only\":true}}", Json.Write(SiteData.Body(plans)));
     }
 
-    // ----- CoordFrame ---------------------------------------------------------------------------
+    // ----- CoordFrame
 
     static FrameGeometry Frame(CoordStyle s) => CoordFrame.Build(new[] { 0.0, 0, 300, 200 }, P(0, 0), s);
 
@@ -270,7 +270,7 @@ public class CoreRulesTests
         File.Delete(path);
     }
 
-    // ----- Wgs84 --------------------------------------------------------------------------------
+    // ----- Wgs84
 
     [Fact]
     public void FromItm_gives_latitude_then_longitude_within_a_couple_of_metres()
@@ -281,7 +281,7 @@ public class CoreRulesTests
         Assert.Equal(34.765344, ll[1], 0.00002);
     }
 
-    // ----- Align --------------------------------------------------------------------------------
+    // ----- Align
 
     [Fact]
     public void Scale_is_metres_over_the_marked_length_and_none_without_two_points_and_a_length()
@@ -313,7 +313,7 @@ public class CoreRulesTests
         if (ok) Assert.Equal(665000, xy![1]);
     }
 
-    // ----- ErrorReport.Scrub --------------------------------------------------------------------
+    // ----- ErrorReport.Scrub
 
     [Fact]
     public void Scrub_removes_paths_the_login_and_coordinates_and_keeps_a_cs_file_name()

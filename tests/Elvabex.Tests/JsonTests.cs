@@ -11,7 +11,7 @@ public class JsonTests
     public void Round_trip_keeps_values_escapes_key_order_and_a_null_key()
     {
         var text = " { \"z\" : 1, \"a\": [ -2.5, 1e3, { \"s\": \"q\\\"\\\\\\n\\t\\u05d0\\/\\u0001\" } ],"
-                 + " \"t\": true, \"f\": false, \"n\": null } ";
+                 + """ "t": true, "f": false, "n": null } """;
         var v = Json.Parse(text);
 
         var o = Assert.IsType<Dictionary<string, object>>(v);
@@ -32,7 +32,7 @@ public class JsonTests
         try
         {
             var v = Json.Obj(new object[] { "ints", new[] { 1, 2 }, "d", 0.5, "nan", double.NaN, "s", "x" });
-            Assert.Equal("{\"ints\":[1,2],\"d\":0.5,\"nan\":null,\"s\":\"x\"}", Json.Write(v));
+            Assert.Equal("""{"ints":[1,2],"d":0.5,"nan":null,"s":"x"}""", Json.Write(v));
         }
         finally { CultureInfo.CurrentCulture = was; }
     }
@@ -40,9 +40,9 @@ public class JsonTests
     [Theory]
     [InlineData(null)]
     [InlineData("")]
-    [InlineData("{\"a\":1,}")]
-    [InlineData("{\"a\" 1}")]
-    [InlineData("{\"a\":1 \"b\":2}")]
+    [InlineData("""{"a":1,}""")]
+    [InlineData("""{"a" 1}""")]
+    [InlineData("""{"a":1 "b":2}""")]
     [InlineData("[1 2]")]
     [InlineData("\"open")]
     [InlineData("\"\\u12\"")]
@@ -58,7 +58,7 @@ public class JsonTests
     [Fact]
     public void Paths_give_null_or_false_where_the_value_is_missing_or_of_another_kind()
     {
-        var v = Json.Parse("{\"a\":{\"s\":\"x\",\"n\":2,\"e\":[],\"b\":\"true\"}}");
+        var v = Json.Parse("""{"a":{"s":"x","n":2,"e":[],"b":"true"}}""");
 
         Assert.Equal("x", Json.Str(v, "a", "s"));
         Assert.Null(Json.Str(v, "a", "missing"));

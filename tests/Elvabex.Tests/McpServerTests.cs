@@ -22,13 +22,13 @@ public class McpServerTests
     public void Initialize_echoes_a_supported_version_and_offers_its_own_otherwise()
     {
         var s = Server();
-        var a = Answer(s, "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2024-11-05\"}}");
+        var a = Answer(s, """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2024-11-05"}}""");
         Assert.Equal(1.0, Json.Num(a, "id"));
         Assert.Equal("2024-11-05", Json.Str(a, "result", "protocolVersion"));
         Assert.Equal(McpServer.Name, Json.Str(a, "result", "serverInfo", "name"));
         Assert.False(Json.Bool(a, "result", "capabilities", "tools", "listChanged"));
 
-        var b = Answer(s, "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"1999-01-01\"}}");
+        var b = Answer(s, """{"jsonrpc":"2.0","id":2,"method":"initialize","params":{"protocolVersion":"1999-01-01"}}""");
         Assert.Equal(McpServer.ProtocolVersion, Json.Str(b, "result", "protocolVersion"));
         Assert.False(s.Initialized);
     }
@@ -37,7 +37,7 @@ public class McpServerTests
     public void Tools_list_the_base_tools_in_order_and_the_saved_command_ones_only_with_the_flag()
     {
         var s = Server();
-        string[] Names() => Json.Arr(Answer(s, "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/list\"}"), "result", "tools")!
+        string[] Names() => Json.Arr(Answer(s, """{"jsonrpc":"2.0","id":3,"method":"tools/list"}"""), "result", "tools")!
             .Select(t => Json.Str(t, "name")!).ToArray();
         try
         {
@@ -57,7 +57,7 @@ public class McpServerTests
     public void Call_refuses_the_first_missing_required_argument_before_the_delegate()
     {
         var called = false;
-        var a = Answer(Server((n, x) => called = true), Call("create_circle", "{\"center\":[0,0]}"));
+        var a = Answer(Server((n, x) => called = true), Call("create_circle", """{"center":[0,0]}"""));
         Assert.False(called);
         Assert.Equal(7.0, Json.Num(a, "id"));
         Assert.Equal(-32602, Json.Num(a, "error", "code"));
@@ -67,8 +67,8 @@ public class McpServerTests
     [Fact]
     public void Call_wraps_the_result_as_text_and_a_failure_as_isError_text()
     {
-        var ok = Answer(Server((n, x) => Json.Obj("tool", n, "r", x["radius"])), Call("create_circle", "{\"center\":[0,0],\"radius\":2}"));
-        Assert.Equal("{\"tool\":\"create_circle\",\"r\":2}", Json.Str(Json.Arr(ok, "result", "content")![0], "text"));
+        var ok = Answer(Server((n, x) => Json.Obj("tool", n, "r", x["radius"])), Call("create_circle", """{"center":[0,0],"radius":2}"""));
+        Assert.Equal("""{"tool":"create_circle","r":2}""", Json.Str(Json.Arr(ok, "result", "content")![0], "text"));
         Assert.False(Json.Bool(ok, "result", "isError"));
 
         var failed = Answer(Server((n, x) => throw new ToolFailed("layer is locked")), Call("get_layers", "{}"));
@@ -84,19 +84,19 @@ public class McpServerTests
     {
         var s = Server();
         var a = Assert.IsType<List<object>>(Answer(s,
-            "[{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ping\"},{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}]"));
+            """[{"jsonrpc":"2.0","id":1,"method":"ping"},{"jsonrpc":"2.0","method":"notifications/initialized"}]"""));
         Assert.Single(a);
         Assert.Equal(1.0, Json.Num(a[0], "id"));
         Assert.True(s.Initialized);
 
-        Assert.Null(s.HandleLine("[{\"jsonrpc\":\"2.0\",\"method\":\"notifications/cancelled\"}]"));
+        Assert.Null(s.HandleLine("""[{"jsonrpc":"2.0","method":"notifications/cancelled"}]"""));
         Assert.Equal(-32600, Json.Num(Answer(s, "[]"), "error", "code"));
     }
 
     [Fact]
     public void A_line_that_does_not_parse_gets_a_parse_error_with_a_null_id()
     {
-        var a = Answer(Server(), "{\"jsonrpc\":\"2.0\",\"id\":1,");
+        var a = Answer(Server(), """{"jsonrpc":"2.0","id":1,""");
         Assert.Equal(-32700, Json.Num(a, "error", "code"));
         Assert.True(((Tag)a!).ContainsKey("id"));
         Assert.Null(((Tag)a)["id"]);
@@ -106,14 +106,14 @@ public class McpServerTests
     public void A_null_id_is_a_request_and_a_missing_id_a_notification()
     {
         var s = Server();
-        var a = Answer(s, "{\"jsonrpc\":\"2.0\",\"id\":null,\"method\":\"ping\"}");
+        var a = Answer(s, """{"jsonrpc":"2.0","id":null,"method":"ping"}""");
         Assert.True(((Tag)a!).ContainsKey("id"));
         Assert.Null(((Tag)a)["id"]);
         Assert.NotNull(Json.Get(a, "result"));
 
-        Assert.Null(s.HandleLine("{\"jsonrpc\":\"2.0\",\"method\":\"ping\"}"));
-        Assert.Null(s.HandleLine("{\"jsonrpc\":\"2.0\",\"method\":\"no/such\"}"));
-        Assert.Equal(-32601, Json.Num(Answer(s, "{\"jsonrpc\":\"2.0\",\"id\":\"x\",\"method\":\"no/such\"}"), "error", "code"));
-        Assert.Null(s.HandleLine("{\"jsonrpc\":\"2.0\",\"id\":5,\"result\":{}}"));   // a response from the other side
+        Assert.Null(s.HandleLine("""{"jsonrpc":"2.0","method":"ping"}"""));
+        Assert.Null(s.HandleLine("""{"jsonrpc":"2.0","method":"no/such"}"""));
+        Assert.Equal(-32601, Json.Num(Answer(s, """{"jsonrpc":"2.0","id":"x","method":"no/such"}"""), "error", "code"));
+        Assert.Null(s.HandleLine("""{"jsonrpc":"2.0","id":5,"result":{}}"""));   // a response from the other side
     }
 }
