@@ -57,6 +57,7 @@ internal static class Ribbon
         var panel = new RibbonPanelSource { Title = "SITE" };
         panel.Items.Add(button);
         panel.Items.Add(InfoRun.Button());
+        panel.Items.Add(CoordRun.Button());
 
         var tab = new RibbonTab { Title = "ELVABEX", Id = TabId };
         tab.Panels.Add(new RibbonPanel { Source = panel });

@@ -69,7 +69,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly List<Document> documents = new();
 
-        public Document MdiActiveDocument { get; set; }
+        private Document active;
+
+        /// <summary>As in AutoCAD, the active document's drawing becomes the working database.</summary>
+        public Document MdiActiveDocument
+        {
+            get => active;
+            set { active = value; HostApplicationServices.WorkingDatabase = value?.Database; }
+        }
 
         public int Count => documents.Count;
 
