@@ -174,7 +174,7 @@ internal sealed class AiPane : UserControl
         chip.Visibility = Visibility.Collapsed;
         attach.Visibility = p == Provider.Elvabex ? Visibility.Collapsed : Visibility.Visible;
         AiLocal.Chip = p == Provider.Elvabex ? null : chip;
-        if (p != Provider.Elvabex) AiLocal.Chosen(p);
+        if (p != Provider.Elvabex) { AiLocal.Chosen(p); AiLocal.Opened(); }   // opened on the ELVABEX tab, the local look starts here
     }
 
     /// <summary>The palette was opened: a local assistant looks at the machine (once).</summary>

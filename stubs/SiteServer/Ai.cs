@@ -8,7 +8,7 @@ namespace Elvabex.Stubs;
 public static partial class SiteServer
 {
     static readonly Dictionary<string, string> Tasks = new();          // task id → its prompt
-    static readonly JsonObject Prices = new() { ["trace"] = 5, ["enhance"] = 3, ["restyle"] = 4, ["schema"] = 8 };
+    static readonly JsonObject Prices = new() { ["trace"] = 5, ["sharpen"] = 3, ["upscale"] = 6, ["restyle"] = 4, ["schema"] = 8 };
 
     static (int, JsonNode) NoCubes(JsonObject extra = null)
     {
