@@ -239,15 +239,6 @@ public class AiTests : IClassFixture<SiteFixture>
 
     // ----- issue 13: the person's own assistant ------------------------------------------------------------
 
-    /// <summary>The sidecar the build placed beside the plug-in (bin/&lt;config&gt;/mcp), found from this source file.</summary>
-    static string SidecarDll([System.Runtime.CompilerServices.CallerFilePath] string source = "")
-    {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(source)!);
-        while (!File.Exists(Path.Combine(dir!.FullName, "Elvabex.sln"))) dir = dir.Parent;
-        return Directory.GetFiles(Path.Combine(dir.FullName, "003_ElvabexPlugin", "bin"), "Elvabex.Mcp.dll", SearchOption.AllDirectories)
-            .OrderByDescending(File.GetLastWriteTimeUtc).First();
-    }
-
     /// <summary>What AiLocal.Tool does on the UI thread, less the pane: the other-drawing tools, and one AiTools.Step a
     /// call on the drawing the request was sent from. (SavedCommands.Tool builds the pane's card: WPF.)</summary>
     static object Tool(Document doc, string name, Dictionary<string, object> args)
@@ -266,7 +257,7 @@ public class AiTests : IClassFixture<SiteFixture>
         Directory.CreateDirectory(work);
         var tokenFile = Path.Combine(work, "token");
         File.WriteAllText(tokenFile, bridge.Token);
-        var launch = LocalAi.Build(Provider.Claude, "קו", 0, null, "sonnet", SidecarDll(), bridge.Port, tokenFile, work);
+        var launch = LocalAi.Build(Provider.Claude, "קו", 0, null, "sonnet", SidecarTests.SidecarDll(), bridge.Port, tokenFile, work);
         File.WriteAllText(launch.ConfigPath!, launch.ConfigJson);
 
         // The CLI reads the config and starts the sidecar with its command and arguments (here the dll, through dotnet).

@@ -8,10 +8,10 @@ namespace Elvabex.Tests;
 /// <summary>The built sidecar, run as the assistant CLI runs it, against a BridgeServer in the test.</summary>
 public class SidecarTests
 {
-    /// <summary>The sidecar the build placed beside the plug-in (bin/&lt;config&gt;/mcp).</summary>
-    static string SidecarDll()
+    /// <summary>The sidecar the build placed beside the plug-in (bin/&lt;config&gt;/mcp), found from this source file.</summary>
+    internal static string SidecarDll([System.Runtime.CompilerServices.CallerFilePath] string source = "")
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        var dir = new DirectoryInfo(Path.GetDirectoryName(source)!);
         while (!File.Exists(Path.Combine(dir!.FullName, "Elvabex.sln"))) dir = dir.Parent;
         return Directory.GetFiles(Path.Combine(dir.FullName, "003_ElvabexPlugin", "bin"), "Elvabex.Mcp.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
