@@ -149,8 +149,8 @@ namespace Elvabex.Core
         /// and M; null for any other kind (multipatch). A feature's properties are its DBF row.</summary>
         static MamagLayer Layer(byte[] shp, byte[] dbf, byte[] cpg)
         {
-            var kind = BitConverter.ToInt32(shp, 32) % 10;
-            var geom = kind == 1 || kind == 8 ? "point" : kind == 3 ? "line" : kind == 5 ? "polygon" : null;
+            var kind = BitConverter.ToInt32(shp, 32);
+            var geom = kind == 31 ? null : kind % 10 == 1 || kind % 10 == 8 ? "point" : kind % 10 == 3 ? "line" : kind % 10 == 5 ? "polygon" : null;
             if (geom == null) return null;
             var rows = dbf == null ? new List<List<KeyValuePair<string, string>>>() : Dbf(dbf, cpg);
             var layer = new MamagLayer { Geom = geom };
@@ -246,11 +246,10 @@ namespace Elvabex.Core
         }
 
         /// <summary>The layers as an answer to draw, with a catalog of one source that names and
-        /// colours them. With shp, the layers came from a plain SHP file rather than a plan's
-        /// ממ״ג, and keep their own names.</summary>
-        public static (Answer, Catalog) ToAnswer(List<MamagLayer> layers, bool shp = false)
+        /// colours them.</summary>
+        public static (Answer, Catalog) ToAnswer(List<MamagLayer> layers)
         {
-            var source = new Source { Id = shp ? "shp" : "mamag", Name = shp ? "SHP" : "ממ״ג", Status = "live", Ready = true };
+            var source = new Source { Id = "mamag", Name = "ממ״ג", Status = "live", Ready = true };
             var answer = new Answer();
             for (int i = 0; i < layers.Count; i++)
             {
@@ -263,7 +262,7 @@ namespace Elvabex.Core
                 var id = source.Id + "-" + (i + 1);
                 source.Layers.Add(new SubLayer
                 {
-                    Id = id, Name = shp ? l.Name : "ממ״ג " + l.Name, Geom = l.Geom, Default = true,
+                    Id = id, Name = "ממ״ג " + l.Name, Geom = l.Geom, Default = true,
                     Light = style, Dark = style,
                 });
                 answer.Layers.Add(new AnswerLayer { Id = id, Source = source.Id, Features = l.Features });

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Elvabex.Core;
 
-/// <summary>The ELVABEX client for the site's open data (ADR-0415). Every call goes through <see cref="Client.Call"/> and
+/// <summary>The ELVABEX client for the site's open data (ADR-0415). Every call goes through <see cref="R3.Call"/> and
 /// either resolves or names what is wrong - never a silent pass.</summary>
 public static class SiteData
 {

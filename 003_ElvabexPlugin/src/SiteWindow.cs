@@ -12,14 +12,7 @@ namespace Elvabex.Plugin;
 /// it goes on at once.</summary>
 internal sealed class SiteWindow : Window
 {
-    /// <summary>The account as the window left it, raised when the window closes.</summary>
-    public static event Action<R3.Status> Shown;
-
-    /// <summary>Opens a page of the site in the default browser.</summary>
-    public static void Browse(string url) => Browser.Open(url);
-
     private readonly StackPanel body = new StackPanel();
-    private R3.Status status = new R3.Status();
 
     public SiteWindow(bool dark)
     {
@@ -30,7 +23,6 @@ internal sealed class SiteWindow : Window
         root.Children.Add(body);
         Content = root;
 
-        Closed += (_, _) => Shown?.Invoke(status);
         if (R3.SignedIn) Loaded += async (_, _) => await ShowAccount();
         else SignInForm();
     }
@@ -59,7 +51,6 @@ internal sealed class SiteWindow : Window
             var error = await Task.Run(() => R3.SignIn(mail, pass));
             go.IsEnabled = true;
             if (error != null) { Say(say, error, true); return; }
-            status = await Task.Run(() => R3.Account(out _));
             Close();
         };
         s.Children.Add(go);
@@ -72,7 +63,7 @@ internal sealed class SiteWindow : Window
     {
         body.Children.Clear();
         body.Children.Add(Theme.Section("החשבון", Theme.Note("טוען…")));
-        status = await Task.Run(() => R3.Account(out _));
+        var status = await Task.Run(() => R3.Account(out _));
         if (!R3.SignedIn) { SignInForm(); return; }       // the site no longer knows the token
 
         body.Children.Clear();
@@ -87,7 +78,6 @@ internal sealed class SiteWindow : Window
         {
             signOut.IsEnabled = false;
             await Task.Run(R3.SignOut);
-            status = new R3.Status();
             SignInForm();
         };
         s.Children.Add(signOut);

@@ -48,7 +48,7 @@ internal static class StatsMapRun
             var res = DrawImport.Run(db, answer, win.Map.Catalog, new DrawImport.Options
             {
                 Offset = use,
-                WriteOffset = where != Itm.Placement.Stored,
+                WriteOffset = where == Itm.Placement.ViewCentre,
                 Palette = palette
             });
             if (win.ZoomToAnswer && answer.Bbox != null)

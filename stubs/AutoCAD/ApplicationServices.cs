@@ -78,8 +78,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             set { active = value; HostApplicationServices.WorkingDatabase = value?.Database; }
         }
 
-        public int Count => documents.Count;
-
         public Document Add(string templateFileName)
         {
             var doc = new Document(new Database(true, true), $"Drawing{documents.Count + 1}.dwg");
@@ -136,16 +134,16 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document Document { get; } = document;
     }
 
-    public sealed class DocumentLockModeChangedEventArgs(Document document, string globalCommandName) : EventArgs
+    public sealed class DocumentLockModeChangedEventArgs : EventArgs
     {
-        public Document Document { get; } = document;
-        public string GlobalCommandName { get; } = globalCommandName;
+        public Document Document { get; }
+        public string GlobalCommandName { get; }
         public void Veto() { }
     }
 
-    public sealed class LispWillStartEventArgs(string firstLine) : EventArgs
+    public sealed class LispWillStartEventArgs : EventArgs
     {
-        public string FirstLine { get; } = firstLine;
+        public string FirstLine { get; }
     }
 
     public sealed class SystemVariableChangedEventArgs(string name) : EventArgs
@@ -153,9 +151,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; } = name;
     }
 
-    public sealed class PreTranslateMessageEventArgs(System.Windows.Interop.MSG message) : EventArgs
+    public sealed class PreTranslateMessageEventArgs : EventArgs
     {
-        public System.Windows.Interop.MSG Message { get; } = message;
+        public System.Windows.Interop.MSG Message { get; }
         public bool Handled { get; set; }
     }
 }

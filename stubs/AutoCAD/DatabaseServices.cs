@@ -8,9 +8,9 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
-public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
+public enum FileOpenMode { OpenForReadAndAllShare = 3 }
 
 public enum DwgVersion { Current = 0, Newest = 1 }
 
@@ -20,15 +20,7 @@ public enum MeasurementValue { English = 0, Metric = 1 }
 
 public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6, Kilometers = 7 }
 
-public enum LineWeight
-{
-    ByLineWeightDefault = -3, ByBlock = -2, ByLayer = -1,
-    LineWeight000 = 0, LineWeight005 = 5, LineWeight009 = 9, LineWeight013 = 13, LineWeight015 = 15,
-    LineWeight018 = 18, LineWeight020 = 20, LineWeight025 = 25, LineWeight030 = 30, LineWeight035 = 35,
-    LineWeight040 = 40, LineWeight050 = 50, LineWeight053 = 53, LineWeight060 = 60, LineWeight070 = 70,
-    LineWeight080 = 80, LineWeight090 = 90, LineWeight100 = 100, LineWeight106 = 106, LineWeight120 = 120,
-    LineWeight140 = 140, LineWeight158 = 158, LineWeight200 = 200, LineWeight211 = 211,
-}
+public enum LineWeight { ByLineWeightDefault = -3, ByLayer = -1 }
 
 public enum DxfCode
 {
@@ -104,7 +96,6 @@ public class DBObject : IDisposable
     public ObjectId ObjectId => database == null ? ObjectId.Null : new ObjectId(this);
     public Database Database => database;
     public Handle Handle => new(handle);
-    public ObjectId OwnerId => owner;
     public bool IsErased => erased;
 
     public void Erase() => erased = true;
@@ -175,7 +166,6 @@ public class DBDictionary : DBObject, IEnumerable
     internal List<DBDictionaryEntry> entries = new();
     private int anonymous;
 
-    public int Count => Live().Count();
     public bool Contains(string key) => Live().Any(e => Same(e.Key, key));
 
     public ObjectId GetAt(string key) =>
@@ -265,9 +255,9 @@ public sealed class LayerTableRecord : SymbolTableRecord
     public ObjectId LinetypeObjectId { get; set; }
     public string Description { get; set; } = "";
     public bool IsOff { get; set; }
-    public bool IsFrozen { get; set; }
+    public bool IsFrozen { get; }
     public bool IsLocked { get; set; }
-    public bool IsPlottable { get; set; } = true;
+    public bool IsPlottable { get; } = true;
     internal override string DxfName => "LAYER";
 
     internal override void Relink(Copier c)

@@ -17,7 +17,6 @@ public sealed class Editor
     /// <summary>The answers to the coming prompts, one line each.</summary>
     public static readonly Queue<string> Answers = new();
 
-    private ObjectId[] implied = [];
     private Point2d center = new(0, 0);
     private double width = 160, height = 100, twist;
     private Point3d target = Point3d.Origin;
@@ -25,7 +24,7 @@ public sealed class Editor
 
     public Document Document { get; }
 
-    public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
+    public Matrix3d CurrentUserCoordinateSystem { get; } = Matrix3d.Identity;
 
     public void WriteMessage(string message) => Console.Write(message);
 
@@ -95,11 +94,8 @@ public sealed class Editor
         return a is null ? new() { Status = PromptStatus.Cancel } : new() { Status = PromptStatus.OK, StringResult = a };
     }
 
-    /// <summary>The pickfirst selection, as SetImpliedSelection left it.</summary>
-    public PromptSelectionResult SelectImplied() =>
-        implied.Length > 0 ? new() { Status = PromptStatus.OK, Value = new SelectionSet(implied) } : new() { Status = PromptStatus.Error };
-
-    public void SetImpliedSelection(ObjectId[] selectedObjects) => implied = selectedObjects;
+    /// <summary>The pickfirst selection: none here, since nothing is picked before a command.</summary>
+    public PromptSelectionResult SelectImplied() => new() { Status = PromptStatus.Error };
 
     public ViewTableRecord GetCurrentView() => new()
     {
@@ -146,7 +142,7 @@ public enum PromptStatus { OK, None, Cancel, Error }
 
 public abstract class PromptOptions(string message)
 {
-    public string Message { get; set; } = message;
+    public string Message { get; } = message;
     public bool AllowNone { get; set; }
 }
 
@@ -215,7 +211,7 @@ public sealed class PromptEntityResult : PromptResult
 public sealed class PromptSelectionResult
 {
     public PromptStatus Status { get; internal set; }
-    public SelectionSet Value { get; internal set; }
+    public SelectionSet Value { get; }
 }
 
 public sealed class SelectionSet(ObjectId[] ids)

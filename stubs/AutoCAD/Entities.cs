@@ -9,15 +9,11 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum AttachmentPoint
-{
-    TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6,
-    BottomLeft = 7, BottomCenter = 8, BottomRight = 9,
-}
+public enum AttachmentPoint { TopLeft = 1, MiddleCenter = 5, MiddleRight = 6 }
 
-public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
+public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextMid = 4 }
 
-public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
+public enum TextVerticalMode { TextBase = 0, TextVerticalMid = 2, TextTop = 3 }
 
 public abstract class Entity : DBObject
 {
@@ -28,7 +24,7 @@ public abstract class Entity : DBObject
     public string Linetype { get; set; } = "ByLayer";
     public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
     public Transparency Transparency { get; set; } = new(TransparencyMethod.ByLayer);
-    public bool Visible { get; set; } = true;
+    public bool Visible { get; } = true;
 
     public int ColorIndex
     {
@@ -80,7 +76,6 @@ public abstract class Curve : Entity
 
 public sealed class Line : Curve
 {
-    public Line() { }
     public Line(Point3d pointer1, Point3d pointer2) { StartPoint = pointer1; EndPoint = pointer2; }
 
     public Point3d StartPoint { get; set; }
@@ -213,7 +208,6 @@ public sealed class Polyline : Curve
 
 public sealed class Circle : Curve
 {
-    public Circle() { }
     public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
 
     public Point3d Center { get; set; }
@@ -231,7 +225,6 @@ public sealed class Circle : Curve
 
 public sealed class Arc : Curve
 {
-    public Arc() { }
     public Arc(Point3d center, double radius, double startAngle, double endAngle)
     { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
 
@@ -283,7 +276,6 @@ public sealed class Ray : Curve
 
 public sealed class DBPoint : Entity
 {
-    public DBPoint() { }
     public DBPoint(Point3d position) { Position = position; }
     public Point3d Position { get; set; }
     public override Extents3d GeometricExtents => Extents3d.Of(new[] { Position });
@@ -372,7 +364,7 @@ public sealed class AttributeDefinition : DBText
 {
     public string Tag { get; set; } = "";
     public string Prompt { get; set; } = "";
-    public bool Constant { get; set; }
+    public bool Constant { get; }
     internal override string DxfName => "ATTDEF";
 
     // A definition is not drawn where the block is inserted.
@@ -453,12 +445,12 @@ public sealed class MText : Entity
 
 // ---- hatches ----------------------------------------------------------------------------------
 
-public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
+public enum HatchPatternType { PreDefined = 1 }
 
 [Flags]
-public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
+public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2 }
 
-public enum HatchStyle { Normal = 0, Outer = 1, Ignore = 2 }
+public enum HatchStyle { Normal = 0 }
 
 /// <summary>A fill: a pattern and its loops, kept as points (the loops of polylines are copied in).</summary>
 public sealed class Hatch : Entity
@@ -528,8 +520,6 @@ public sealed class AttributeCollection : IEnumerable
     internal List<ObjectId> ids = new();
     private readonly BlockReference owner;
     internal AttributeCollection(BlockReference owner) { this.owner = owner; }
-
-    public int Count => ids.Count(id => !id.IsErased);
 
     public ObjectId AppendAttribute(AttributeReference attributeToAdd)
     {
@@ -616,7 +606,7 @@ public class BlockReference : Entity
 
 // ---- tables -----------------------------------------------------------------------------------
 
-public enum CellAlignment { TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
+public enum CellAlignment { MiddleRight = 6 }
 
 public sealed class Cell
 {

@@ -6,11 +6,11 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum TypeOfCoordinates { CoordinateTypeUnknown = 0, CoordinateTypeLocalGrid = 1, CoordinateTypeProjectedGrid = 2, CoordinateTypeGeographic = 3 }
+public enum TypeOfCoordinates { CoordinateTypeGeographic = 3 }
 
-public enum ScaleEstimationMethod { ScaleEstMethodUnity = 1, ScaleEstMethodUserDefined = 2, ScaleEstMethodReferencePoint = 3, ScaleEstMethodPrismoidal = 4 }
+public enum ScaleEstimationMethod { ScaleEstMethodUnity = 1 }
 
-public enum GeoCSType { Unknown = 0, Arbitrary = 1, Geographic = 2, Projected = 3 }
+public enum GeoCSType { Projected = 3 }
 
 public sealed class GeoCoordinateSystem
 {

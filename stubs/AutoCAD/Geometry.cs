@@ -21,7 +21,6 @@ public readonly struct Point3d
     public double DistanceTo(Point3d p) => (this - p).Length;
     public Point3d TransformBy(Matrix3d m) => m.Apply(this);
     public static Point3d operator +(Point3d p, Vector3d v) => new(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-    public static Point3d operator -(Point3d p, Vector3d v) => new(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
     public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(Point3d a, Point3d b) => !(a == b);
@@ -214,11 +213,6 @@ public class Point2dCollection : List<Point2d>
 {
     public Point2dCollection() { }
     public Point2dCollection(IEnumerable<Point2d> points) : base(points) { }
-}
-
-public class Point3dCollection : List<Point3d>
-{
-    public Point3dCollection() { }
 }
 
 public class DoubleCollection : List<double>

@@ -7,11 +7,11 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
+public enum PlotType { Window = 4, Layout = 5 }
 
-public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
+public enum PlotRotation { Degrees000 = 0, Degrees090 = 1 }
 
-public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
+public enum PlotPaperUnit { Millimeters = 1 }
 
 public enum StdScaleType { ScaleToFit = 0, StdScale1To1 = 16 }
 

@@ -8,9 +8,9 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.PlottingServices;
 
-public enum ProcessPlotState { NotPlotting = 0, ForegroundPlotting = 1, BackgroundPlotting = 2 }
+public enum ProcessPlotState { NotPlotting = 0 }
 
-public enum MatchingPolicy { MatchDisabled = 1, MatchEnabled = 2, MatchEnabledCustom = 3, MatchEnabledTmpCustom = 4 }
+public enum MatchingPolicy { MatchEnabled = 2 }
 
 public sealed class PlotInfo
 {

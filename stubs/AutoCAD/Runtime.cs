@@ -45,7 +45,6 @@ public enum ErrorStatus
     NoDatabase,
     FileNotFound,
     NotImplementedYet,
-    InvalidIndex,
 }
 
 /// <summary>The host's own exception, carrying an ErrorStatus.</summary>

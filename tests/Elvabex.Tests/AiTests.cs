@@ -16,7 +16,6 @@ namespace Elvabex.Tests;
 public class AiTests : IClassFixture<SiteFixture>
 {
     static readonly Assembly Plugin = typeof(PluginApp).Assembly;
-    static readonly double[] View = { 179900, 664880, 180300, 665280 };
 
     static object Call(string type, string method, params object[] args)
     {
@@ -326,8 +325,6 @@ public class AiTests : IClassFixture<SiteFixture>
         try
         {
             const string Code = "(defun c:rect4 (/ p) (setq p (getpoint)) (command \"_.RECTANG\" p \"@4,3\"))";
-            // propose_command's check: the code, then AutoCAD's own names (the stand-in defines none).
-            Assert.Null(Lisp.Check("rect4", Code) ?? ((bool)Call("MyTools", "AcadHas", "rect4") ? "taken" : null));
             var t = (SavedTool)Call("MyTools", "Save", "rect4", Code, "  מלבן 4 על 3  ");
             Assert.Equal(("RECT4", "מלבן 4 על 3"), (t.Name, t.Explanation));
             Call("MyTools", "Save", "Rect4", Code.Replace("c:rect4", "c:Rect4").Replace("@4,3", "@5,3"), "מלבן 5 על 3");

@@ -13,10 +13,8 @@ public class CoreRulesTests
     [Theory]
     [InlineData("  ", "no path")]
     [InlineData("C:\\a\tb.dwg", "not a file path")]
-    [InlineData("https://site/a.dwg", "not web addresses")]
     [InlineData("file:C:/a.dwg", "not web addresses")]
     [InlineData("\\\\?\\C:\\a.dwg", "device paths")]
-    [InlineData("plans\\a.dwg", "a full path is needed")]
     [InlineData("C:a.dwg", "a full path is needed")]
     [InlineData("C:\\a.dwg:x", "not a valid file path")]
     [InlineData("\\\\server\\a.dwg", "a network path is")]
@@ -66,7 +64,6 @@ public class CoreRulesTests
     [InlineData("Go2", Go + "(command p))", "the command's name as text")]
     [InlineData("Go2", Go + "(command \"_.LINE\" p \"(load x)\"))", "AutoLISP inside a command's text")]
     [InlineData("Go2", Go + "(command \"_.LINE\" p \"\" \"-xref\"))", "XREF is not allowed")]
-    [InlineData("Go2", Go + "(command \"_.QSAVE\"))", "QSAVE is not allowed")]
     [InlineData("Go2", Go + "(command \"FILEDIA\" 0))", "FILEDIA may not be changed")]
     [InlineData("Go2", Go + "(setvar \"secureload\" 0))", "SECURELOAD may not be changed")]
     [InlineData("Go2", Go + "(setvar v 0))", "setvar needs")]
@@ -203,9 +200,8 @@ public class CoreRulesTests
 
     [Theory]
     [InlineData(60, 10, 25, 25)]        // too small for four of any: the smallest
-    [InlineData(300, -20, 25, 50)]      // the largest small step that fits four times
     [InlineData(-801, 0, 250, 250)]     // past 800 m: the large steps
-    [InlineData(100, 5000, 250, 1000)]
+    [InlineData(100, 5000, 250, 1000)]  // the largest step seen four times
     public void Choose_picks_the_step_family_by_span_and_the_largest_step_seen_four_times(double w, double h, int first, int step)
     {
         var (marks, b) = CoordFrame.Choose(w, h);

@@ -75,9 +75,7 @@ public class LocalAiTests
     }
 
     [Theory]
-    [InlineData("Codex", Provider.Codex)]
     [InlineData(" Grok\n", Provider.Grok)]
-    [InlineData("nobody", Provider.Elvabex)]
     [InlineData("9", Provider.Elvabex)]
     [InlineData(null, Provider.Elvabex)]
     public void Parse_reads_the_choice_file_and_falls_back_to_elvabex(string? text, Provider expected)

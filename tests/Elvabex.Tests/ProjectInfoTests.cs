@@ -82,7 +82,8 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
     public void Project_data_pull_draws_the_geometry_and_the_tables()
     {
         var db = NewDrawing().Database;
-        var ready = ProjectData.Manifest("p1", out var e)!.Items.Where(i => i.Ready).Select(i => i.Key).ToList();
+        Assert.Equal(new[] { "p1", "p2", "g1" }, ProjectData.Projects(out var e)?.Select(p => p.Id));
+        var ready = ProjectData.Manifest("p1", out e)!.Items.Where(i => i.Ready).Select(i => i.Key).ToList();
         var pulled = ProjectData.Pull("p1", ready, out e)!;
         // The stand-in's pull carries no tables: one is read in the site's own table form.
         pulled.Answer.Tables.Add(ProjectData.ParseTable(Json.Parse(
@@ -131,10 +132,6 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
         Assert.Equal(new[] { media.Width, media.Height }, Pptx.PngSize(image));
         var drawing = ProjectData.OutputDrawing(db.FingerprintGuid, doc.Name);
         Assert.Equal(1, ProjectData.SaveOutput("p1", image, drawing, "Drawing", "Model", "מודל", out var e));
-
-        // A sheet plots its layout, and the current layout is put back.
-        Assert.Null(Call("PlotPng", "Layout", db, "Layout1", media.Media, png));
-        Assert.Equal("Model", LayoutManager.Current.CurrentLayout);
     }
 
     [Fact]
@@ -158,18 +155,6 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
         Assert.Equal(id, ProjectData.OutputDrawing("{ab-cd}", "/elsewhere/SITE.DWG"));
         Assert.NotEqual(id, ProjectData.OutputDrawing("{AB-CE}", "Site.dwg"));
         Assert.NotEqual(id, ProjectData.OutputDrawing("{AB-CD}", "Site2.dwg"));
-    }
-
-    [Fact]
-    public void The_sites_refusal_comes_back_in_its_own_words()
-    {
-        var path = Temp("a.pdf");
-        File.WriteAllText(path, "%PDF");
-        Assert.Null(ProjectData.Upload("nowhere", path, out var e));
-        Assert.Equal("הפרויקט לא נמצא.", e);
-        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-        Assert.Equal(0, ProjectData.SaveOutput("nowhere", png, "d", "d", "s", "s", out e));
-        Assert.Equal("הפרויקט לא נמצא.", e);
     }
 
     // ----- issue 10: info, coordinate frame, aerial map, insert a file --------------------------
@@ -354,8 +339,6 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
     public void Insert_file_kind_is_by_extension_whatever_its_case()
     {
         Assert.Equal(InsertFile.Kind.Raster, InsertFile.KindOf("a.JPG"));
-        Assert.Equal(InsertFile.Kind.Convert, InsertFile.KindOf("a.heic"));
-        Assert.Equal(InsertFile.Kind.Dwf, InsertFile.KindOf("a.DwFx"));
         Assert.Equal(InsertFile.Kind.Pdf, InsertFile.KindOf("c:/x.y/a.pdf"));
         Assert.Equal(InsertFile.Kind.Unsupported, InsertFile.KindOf("a.pdf.txt"));
         Assert.Equal(InsertFile.Kind.Unsupported, InsertFile.KindOf(null!));

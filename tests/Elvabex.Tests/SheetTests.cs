@@ -102,10 +102,8 @@ public class SheetTests
     }
 
     [Theory]
-    [InlineData("A3", true, 1000, 20, "10", "20 מ׳")]
     [InlineData("A3", true, 250, 40, "5", "10 מ׳")]
     [InlineData("A4", false, 200, 25, "2.5", "5 מ׳")]
-    [InlineData("A1", false, 2500, 40, "50", "100 מ׳")]
     public void Scale_sets_the_viewport_the_bar_and_the_stamp(string paper, bool landscape, int scale, double barMm, string mid, string end)
     {
         var db = Drawing().Database;

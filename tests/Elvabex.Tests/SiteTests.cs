@@ -36,13 +36,10 @@ public sealed class SiteFixture : IDisposable
     }
 }
 
-/// <summary>Each Core client of the site once against the stand-in, and the error paths they handle.</summary>
+/// <summary>The site's calls that no job's test makes, against the stand-in, and the error paths of SiteData.Ask and R3.Call
+/// (the other clients run in their jobs' tests; a signed-out call in StartupTests, the site's own error text in ImportTests).</summary>
 public class SiteTests : IClassFixture<SiteFixture>
 {
-    static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-    static readonly double[] Lot = { 179990, 664990, 180110, 665090 };
-
     // ----- the clients -------------------------------------------------------------------------
 
     [Fact]
@@ -70,124 +67,7 @@ public class SiteTests : IClassFixture<SiteFixture>
         Assert.Equal(new[] { "תמא 38" }, approved);
     }
 
-    [Fact]
-    public void Extract_keeps_what_meets_the_bbox_the_polygon_or_the_plans()
-    {
-        var box = SiteData.Extract(new ExtractRequest { Layers = { "parcels" }, Bbox = new double[] { 179990, 664990, 180060, 665030 } }, out var e)!;
-        Assert.Equal(new[] { "45", "46" }, box.Layers[0].Features.Select(f => f.Label));
-        var poly = SiteData.Extract(new ExtractRequest { Layers = { "buildings" }, Polygon = new() { new double[] { 180200, 665200 }, new double[] { 180260, 665200 }, new double[] { 180260, 665260 } } }, out e)!;
-        Assert.Equal("b4", Assert.Single(poly.Layers[0].Features).Id);
-        var plan = SiteData.Extract(new ExtractRequest { Layers = { "plan_blue", "contours" }, PlanNumbers = new() { "502-0654321" }, ApprovedOnly = false }, out e)!;
-        Assert.Equal("502-0654321", Assert.Single(plan.Layers[0].Features).Id);
-        Assert.Equal(new[] { "24", "25" }, plan.Layers[1].Features.Select(f => f.Label));
-    }
-
-    [Fact]
-    public void Search_matches_the_words()
-    {
-        var hits = Search.Find("התחדשות אחד העם", null, out var e)!.Hits;
-        Assert.Equal(new[] { "plan:502-0654321", "project:p2" }, hits.Select(h => h.Kind + ":" + h.Id));
-    }
-
-    [Fact]
-    public void Plan_card_and_docs()
-    {
-        var card = PlanCards.Card("502-0123456", out var e)!;
-        Assert.True(card.Approved);
-        Assert.Equal("12.0 דונם", PlanCards.Rows(card).Single(r => r.Item1 == "שטח").Item2);
-        Assert.Single(PlanCards.Docs("502-0123456", out e)!.Tasrit);
-    }
-
-    [Fact]
-    public void Projects_pull_upload_and_outputs()
-    {
-        Assert.Equal(new[] { "p1", "p2", "g1" }, ProjectData.Projects(out var e)?.Select(p => p.Id));
-        var m = ProjectData.Manifest("p1", out e)!;
-        Assert.Equal(4, m.Items.Single(i => i.Key == "parcels").Count);
-        Assert.Equal(4, ProjectData.Pull("p1", new[] { "parcels" }, out e)!.Answer.Count);
-        var path = Path.Combine(Path.GetTempPath(), "site-test.dxf");
-        File.WriteAllText(path, "0\nEOF\n");
-        Assert.Equal("site-test.dxf", ProjectData.Upload("p1", path, out e)?.Filename);
-        Assert.Contains(ProjectData.Manifest("p1", out e)!.Files, f => f.Filename == "site-test.dxf");
-        int first = ProjectData.SaveOutput("p1", Png, "d1", "שרטוט", "s1", "גיליון", out e);
-        Assert.Equal(first + 1, ProjectData.SaveOutput("p1", Png, "d1", "שרטוט", "s1", "גיליון", out e));
-    }
-
-    [Fact]
-    public void Analysis_runs_the_slope()
-    {
-        Assert.True(Analysis.Kinds(out var e)!.Kinds.Single(k => k.Id == "slope").Available);
-        var r = Analysis.Run(new AnalysisRequest { Kind = "slope", Bbox = new double[] { 179900, 664880, 180300, 665280 } }, out e)!;
-        Assert.Equal(new[] { 40, 40 }, Pptx.PngSize(r.Image));
-        Assert.StartsWith("שיפוע ממוצע 1.", r.Summary);
-    }
-
-    [Fact]
-    public void Stats_paints_the_classes()
-    {
-        var cat = Stats.Variables(out var e)!;
-        var map = Stats.Map(new StatsRequest { Variable = cat.Variables[0].Id, Classes = 3, City = "תל אביב-יפו" }, out e)!;
-        Assert.Equal(3, map.Classes);
-        Assert.Equal((4, 4, 0), Stats.Expected(map));
-    }
-
-    [Fact]
-    public void Ai_tools_answer_when_paid()
-    {
-        SiteServer.Paid = true;
-        try
-        {
-            Assert.Equal(5, AiImage.Prices(out var e)["trace"]);
-            Assert.Equal(Png, AiImage.Enhance(Png, Lot, "sharpen", out e)?.Bytes);
-            Assert.Equal("1×1", AiImage.Trace(Png, Lot, out e)!.Answer.Layers[0].Features[0].Label);
-            var ring = new List<double[]> { new double[] { 0, 0 }, new double[] { 10, 0 }, new double[] { 10, 10 } };
-            var rules = new Dictionary<string, double?> { ["floors"] = 4 };
-            Assert.Equal(2, AiImage.Schema(AiImage.SchemaBody(ring, "בניין", "claude-sonnet-5", rules, null, true), out e)!.Answer.Layers.Count);
-        }
-        finally { SiteServer.Paid = false; }
-    }
-
-    [Fact]
-    public void Assistant_runs_a_task_when_paid()
-    {
-        SiteServer.Paid = true;
-        try
-        {
-            Assert.True(Assistant.ServerMocks());
-            var r = Assistant.Start("שלום", Assistant.Sonnet, Json.Obj(), null);
-            Assert.Equal("tool_calls", r.State);
-            Assert.Equal("שלום", Json.Str(r.Calls[0].Input, "text"));
-            var done = Assistant.Results(r.TaskId!, new List<object?> { Assistant.Result(r.Calls[0].Id!, "ok") });
-            Assert.Equal(("done", "בוצע: ok"), (done.State, done.Text));
-        }
-        finally { SiteServer.Paid = false; }
-    }
-
     // ----- the error paths ---------------------------------------------------------------------
-
-    [Fact]
-    public void Not_signed_in_asks_to_sign_in()
-    {
-        R3.SignOut();
-        try
-        {
-            Assert.Null(R3.Account(out _).State);
-            SiteData.Layers(out var e);
-            Assert.Equal(R3.SignInFirst, e);
-            Assert.Equal(R3.SignInFirst, R3.Call(HttpMethod.Get, "/api/site/data/layers", null, 10, out int status, out _));
-            Assert.Equal(401, status);
-        }
-        finally { Assert.Null(R3.SignIn("surveyor@example.com", "any")); }
-        var account = R3.Account(out _);
-        Assert.Equal(("signed-in", 0L), (account.State, account.Cubes));
-    }
-
-    [Fact]
-    public void The_sites_own_error_text_is_shown()
-    {
-        Assert.Null(SiteData.Locate("רחוב שאין כמותו", out var e));
-        Assert.Equal("הכתובת לא נמצאה.", e);
-    }
 
     [Fact]
     public void A_non_200_status_is_no_transport_error()
@@ -219,14 +99,5 @@ public class SiteTests : IClassFixture<SiteFixture>
         }
         finally { Environment.SetEnvironmentVariable("ELVABEX_SITE", site); }
         answer.Wait();
-    }
-
-    [Fact]
-    public void No_cubes_refuses_the_paid_calls()
-    {
-        SiteServer.Paid = false;
-        AiImage.Enhance(Png, Lot, "sharpen", out var e);
-        Assert.Equal(AiImage.NoCubes, e);
-        Assert.Equal(Assistant.NoCubes, Assistant.Start("שלום", Assistant.Sonnet, Json.Obj(), null).Error);
     }
 }

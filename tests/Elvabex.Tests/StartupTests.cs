@@ -85,6 +85,8 @@ public class StartupTests : IClassFixture<SiteFixture>
         Assert.Equal(401, status);
         Assert.False(R3.SignedIn || R3.Ready);
         Assert.Null(R3.Account(out _).State);
+        Assert.Null(SiteData.Layers(out e));
+        Assert.Equal(R3.SignInFirst, e);
         Assert.Null(R3.SignIn("surveyor@example.com", "any"));
         Assert.True(R3.Ready);
     }
