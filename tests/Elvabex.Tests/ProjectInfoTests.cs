@@ -157,6 +157,18 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
         Assert.NotEqual(id, ProjectData.OutputDrawing("{AB-CD}", "Site2.dwg"));
     }
 
+    [Fact]
+    public void The_sites_refusal_comes_back_in_its_own_words()
+    {
+        var path = Temp("a.pdf");
+        File.WriteAllText(path, "%PDF");
+        Assert.Null(ProjectData.Upload("nowhere", path, out var e));
+        Assert.Equal("הפרויקט לא נמצא.", e);
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+        Assert.Equal(0, ProjectData.SaveOutput("nowhere", png, "d", "d", "s", "s", out e));
+        Assert.Equal("הפרויקט לא נמצא.", e);
+    }
+
     // ----- issue 10: info, coordinate frame, aerial map, insert a file --------------------------
 
     [Fact]
