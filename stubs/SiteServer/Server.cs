@@ -61,7 +61,7 @@ public static partial class SiteServer
     /// <summary>One request as the routes read it.</summary>
     sealed class Req
     {
-        public string Method, Path, Token, ContentType;
+        public string Path, Token, ContentType;
         public NameValueCollection Query;
         public byte[] Raw;
         public JsonNode Body;
@@ -78,7 +78,7 @@ public static partial class SiteServer
             var auth = c.Request.Headers["Authorization"];
             var r = new Req
             {
-                Method = c.Request.HttpMethod, Path = c.Request.Url.AbsolutePath.TrimEnd('/'),
+                Path = c.Request.Url.AbsolutePath.TrimEnd('/'),
                 Query = HttpUtility.ParseQueryString(c.Request.Url.Query),
                 Token = auth != null && auth.StartsWith("Bearer ") ? auth[7..] : null,
                 ContentType = c.Request.ContentType ?? "", Raw = raw.ToArray(),
@@ -118,12 +118,12 @@ public static partial class SiteServer
         return NoRoute(p);
     }
 
-    /// <summary>Any e-mail is let in, with any password or code.</summary>
+    /// <summary>Any e-mail is let in, with any password.</summary>
     static (int, JsonNode) SignIn(JsonNode b)
     {
         var email = S(b, "email")?.Trim();
         if (string.IsNullOrEmpty(email) || !email.Contains('@')) return Fail(400, "כתובת הדוא״ל לא תקינה.");
-        if (string.IsNullOrEmpty(S(b, "password")) && string.IsNullOrEmpty(S(b, "code"))) return Fail(400, "חסרה סיסמה או קוד.");
+        if (string.IsNullOrEmpty(S(b, "password"))) return Fail(400, "חסרה סיסמה.");
         var token = "t-" + Guid.NewGuid().ToString("N");
         Tokens[token] = email;
         return Ok(new JsonObject { ["token"] = token, ["email"] = email });
