@@ -24,12 +24,7 @@ internal sealed partial class PickerWindow
                 s.Children.Add(b);
             }
         }
-        if (sourceId == "buildings")
-        {
-            fill.Margin = new Thickness(24, 0, 0, 8);
-            s.Children.Add(fill);
-        }
-        if (source.Stale && source.DataDate != null) s.Children.Add(Theme.Note("הנתונים מתאריך " + source.DataDate + ". העדכון האחרון בשרת לא הצליח."));
+        LayerNotes(s);
         return Theme.Section("שכבות", s);
     }
 }

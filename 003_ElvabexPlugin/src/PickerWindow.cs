@@ -280,13 +280,19 @@ internal sealed partial class PickerWindow : Window
             layerBoxes.Add(b);
             s.Children.Add(b);
         }
+        LayerNotes(s);
+        return Theme.Section("שכבות", s);
+    }
+
+    /// <summary>What follows either layer list: the buildings' fill box and a stale-data note.</summary>
+    private void LayerNotes(StackPanel s)
+    {
         if (sourceId == "buildings")
         {
             fill.Margin = new Thickness(24, 0, 0, 8);
             s.Children.Add(fill);
         }
         if (source.Stale && source.DataDate != null) s.Children.Add(Theme.Note("הנתונים מתאריך " + source.DataDate + ". העדכון האחרון בשרת לא הצליח."));
-        return Theme.Section("שכבות", s);
     }
 
     private Border IntervalSection()
