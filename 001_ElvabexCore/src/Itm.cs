@@ -69,13 +69,11 @@ public static class Itm
             return new Place { Gush = gush, Helka = helka };
         }
 
-        m = Pair.Match(t);
-        if (m.Success)
+        if (Pair.IsMatch(t))
         {
-            var x = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
-            var y = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
-            if (!InIsrael(x, y)) return new Place { Error = "הקואורדינטות לא בישראל ברשת ישראל (X 100000–300000, Y 350000–820000)." };
-            return new Place { Xy = new[] { x, y } };
+            var xy = Align.ParseItm(t);          // null outside Israel's grid
+            return xy == null ? new Place { Error = "הקואורדינטות לא בישראל ברשת ישראל (X 100000–300000, Y 350000–820000)." }
+                              : new Place { Xy = xy };
         }
 
         return new Place { Address = t };
