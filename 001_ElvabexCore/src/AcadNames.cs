@@ -9,8 +9,6 @@ namespace Elvabex.Core
     /// ACI colours, line weights and transparency. Plain values only; no document is touched.</summary>
     public static class AcadNames
     {
-        /// <summary>Characters a layer or block name cannot hold; each becomes '-'.</summary>
-        const string Illegal = "<>/\\\":;?*|,=`";
 
         /// <summary>The layer of the sources and warnings text under an import.</summary>
         public const string AttributionLayer = "ELVABEX-מקורות";
@@ -23,7 +21,7 @@ namespace Elvabex.Core
         public static string LayerName(string name)
         {
             var sb = new StringBuilder("ELVABEX-");
-            foreach (var c in (name ?? "").Trim()) sb.Append(Illegal.IndexOf(c) >= 0 || c < 32 ? '-' : c);
+            foreach (var c in (name ?? "").Trim()) sb.Append(Sheet.Illegal.IndexOf(c) >= 0 || c < 32 ? '-' : c);
             return sb.ToString();
         }
 

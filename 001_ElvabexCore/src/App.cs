@@ -218,7 +218,7 @@ namespace Elvabex.Core
         // ----- titles --------------------------------------------------------
         /// <summary>Characters a layout name cannot hold; each becomes '-'. The name is cut
         /// to 200 characters.</summary>
-        const string Illegal = "<>/\\\":;?*|,=`";
+        internal const string Illegal = "<>/\\\":;?*|,=`";
 
         /// <summary>
         /// The prefix counts toward the 200-character cut, and a blank or null title is replaced by
