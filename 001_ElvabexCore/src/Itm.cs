@@ -12,7 +12,7 @@ public static class Itm
 {
     /// <summary>Where a drawing's data goes: by the offset it already stores, at offset 0,0
     /// (written to the drawing), or not settled yet, so the user is asked.</summary>
-    public enum Placement { Stored, ViewCentre, Ask }
+    public enum Placement { Stored, ViewCentre, SiteOrigin, Ask }
 
     /// <summary>What a typed place is: coordinates, an address or a gush/helka, or an error.</summary>
     public sealed class Place
@@ -88,12 +88,13 @@ public static class Itm
                " מטר לצלע, והאזור " + side.ToString("N0", CultureInfo.InvariantCulture) + " מטר. הקטינו את האזור.";
     }
 
-    /// <summary>A stored offset is kept. Without one, an empty drawing, or one whose view already
-    /// sits on the grid, takes offset 0,0; any other drawing is not ITM, so the user is asked.</summary>
+    /// <summary>A stored offset is kept. Without one, a drawing whose view already sits on the grid takes
+    /// offset 0,0; an empty drawing off the grid is placed where the site says; any other drawing is not
+    /// ITM, so the user is asked.</summary>
     public static Placement Decide(bool hasStoredOffset, bool drawingEmpty, double[] viewCentre)
     {
         if (hasStoredOffset) return Placement.Stored;
-        if (drawingEmpty) return Placement.ViewCentre;
-        return viewCentre != null && InIsrael(viewCentre[0], viewCentre[1]) ? Placement.ViewCentre : Placement.Ask;
+        if (viewCentre != null && InIsrael(viewCentre[0], viewCentre[1])) return Placement.ViewCentre;
+        return drawingEmpty ? Placement.SiteOrigin : Placement.Ask;
     }
 }

@@ -167,7 +167,7 @@ namespace Elvabex.Plugin
                                : where == Itm.Placement.ViewCentre ? new double[2] : null;
                 // What the drawing's symbols are made of (01 §9.7).
                 string statedPalette = Placement.ReadPalette(db);
-                var picker = new PickerWindow(id, title, PluginApp.Dark(), offer, where != Itm.Placement.Ask,
+                var picker = new PickerWindow(id, title, PluginApp.Dark(), offer, where != Itm.Placement.SiteOrigin,
                     statedPalette,
                     (w, prompt) => Placement.PickPoint(ed, w, prompt),
                     (w) => Placement.PickPolyline(ed, w),
@@ -177,7 +177,7 @@ namespace Elvabex.Plugin
                 if (Application.ShowModalWindow(picker) != true || picker.Answer == null) return;
 
                 // Resolved once: the rest of this import and the zoom both read it.
-                var use = picker.NewOffset ?? offset;
+                var use = picker.NewOffset ?? offer;
 
                 // The symbology import (01 §9): colours apply to the features the stored
                 // analysis already classified. Its own path, leaving the catalogue import

@@ -35,7 +35,7 @@ internal static class PlanCardRun
         var view = Placement.ViewBox(doc.Editor);
         double[]? view0 = view is null ? null : new[] { (view[0] + view[2]) / 2, (view[1] + view[3]) / 2 };
         var place = Itm.Decide(offset is not null, Placement.Empty(db), view0);
-        bool repeat = place == Itm.Placement.ViewCentre;
+        bool repeat = place is Itm.Placement.SiteOrigin or Itm.Placement.ViewCentre;
         double[]? shift = place == Itm.Placement.Stored ? offset : repeat ? new double[2] : null;
         bool writeOffset = repeat;
 

@@ -120,7 +120,7 @@ static class ProjectPull
                 _ => null,
             };
 
-            var window = new ProjectWindow(PluginApp.Dark(), haveOffset, placement != Itm.Placement.Ask,
+            var window = new ProjectWindow(PluginApp.Dark(), haveOffset, placement != Itm.Placement.SiteOrigin,
                 (w, prompt) => Placement.PickPoint(ed, w, prompt))
             {
                 PresetProject = projectId,

@@ -48,7 +48,7 @@ internal static class StatsMapRun
             var res = DrawImport.Run(db, answer, win.Map.Catalog, new DrawImport.Options
             {
                 Offset = use,
-                WriteOffset = where == Itm.Placement.ViewCentre,
+                WriteOffset = where is Itm.Placement.ViewCentre or Itm.Placement.SiteOrigin,
                 Palette = palette
             });
             if (win.ZoomToAnswer && answer.Bbox != null)

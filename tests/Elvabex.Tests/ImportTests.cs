@@ -211,7 +211,8 @@ public class ImportTests : IClassFixture<SiteFixture>
     {
         var doc = Drawing(View);
         var (where, offer) = Decide(doc);
-        Assert.Equal((Itm.Placement.ViewCentre, 0.0, 0.0), (where, offer[0], offer[1]));       // empty: 0,0
+        Assert.Equal((Itm.Placement.ViewCentre, 0.0, 0.0), (where, offer[0], offer[1]));       // empty, its view on the grid: 0,0
+        Assert.Equal((Itm.Placement.SiteOrigin, null), Decide(Drawing(new double[] { -50, -50, 50, 50 })));   // empty off it: the picker's place
         Draw(doc, new Answer(), new Catalog(), new double[] { 7, 8 }, true);
         (where, offer) = Decide(doc);
         Assert.Equal((Itm.Placement.Stored, 7.0, 8.0), (where, offer[0], offer[1]));           // a stored offset is kept
