@@ -36,7 +36,15 @@ while (Editor.Answers.Count > 0)
     if (!commands.TryGetValue(name, out var method)) { Console.WriteLine($"host: unknown command {name}"); continue; }
     Console.WriteLine($"Command: {name}");
     try { method.Invoke(method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType!), null); }
-    catch (TargetInvocationException e) { Console.WriteLine($"host: {name} stopped: {e.InnerException!.GetType().Name}: {e.InnerException.Message}"); }
+    catch (TargetInvocationException e)
+    {
+        // The innermost exception, and the first frame of the plug-in's own code on the way to it.
+        var chain = new List<System.Exception>();
+        for (var x = e.InnerException; x != null; x = x.InnerException) chain.Insert(0, x);
+        var at = chain.SelectMany(x => new System.Diagnostics.StackTrace(x).GetFrames()).Select(f => f.GetMethod())
+            .FirstOrDefault(m => m?.DeclaringType?.Assembly == plugin) ?? method;
+        Console.WriteLine($"host: {name} stopped in {at.DeclaringType!.Name}.{at.Name}: {chain[0].GetType().Name}: {chain[0].Message}");
+    }
 }
 
 using (var tr = doc.Database.TransactionManager.StartTransaction())

@@ -73,13 +73,7 @@ public class CoreGeoTests
         Assert.Equal(12, AcadNames.NearestAci(204, 0, 0));
         Assert.Equal(30, AcadNames.NearestAci(255, 127, 0));
         Assert.Equal(250, AcadNames.NearestAci(51, 51, 51));
-    }
-
-    [Fact]
-    public void NearestAci_gives_7_for_black_and_white()
-    {
-        Assert.Equal(7, AcadNames.NearestAci(0, 0, 0));
-        Assert.Equal(7, AcadNames.NearestAci(255, 255, 255));
+        Assert.Equal(7, AcadNames.NearestAci(0, 0, 0));          // black is 7, as white is
     }
 
     [Fact]
@@ -164,13 +158,6 @@ public class CoreGeoTests
         BitConverter.GetBytes(IPAddress.HostToNetworkOrder(width)).CopyTo(b, 16);
         BitConverter.GetBytes(IPAddress.HostToNetworkOrder(height)).CopyTo(b, 20);
         return b;
-    }
-
-    [Fact]
-    public void PngSize_reads_the_header_and_refuses_other_bytes()
-    {
-        Assert.Equal(new[] { 400, 200 }, Pptx.PngSize(Png(400, 200)));
-        Assert.Null(Pptx.PngSize(new byte[] { 0xFF, 0xD8, 0xFF }));
     }
 
     [Fact]

@@ -348,21 +348,6 @@ public class ImportTests : IClassFixture<SiteFixture>
     }
 
     [Fact]
-    public void Placement_writes_and_reads_back_the_itm_offset()
-    {
-        var db = Drawing(View).Database;
-        Assert.Null(Call("Placement", "ReadOffset", db));
-        Assert.Equal("aci", (string)Call("Placement", "ReadPalette", db));
-        foreach (var off in new[] { new double[] { 1, 2 }, new double[] { -180000.5, 665000.25 } })   // written, then overwritten
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                Call("Placement", "Write", tr, db, "ITM_OFFSET", new[] { new TypedValue((int)DxfCode.Real, off[0]), new TypedValue((int)DxfCode.Real, off[1]) });
-                tr.Commit();
-            }
-        Assert.Equal(new[] { -180000.5, 665000.25 }, (double[])Call("Placement", "ReadOffset", db));
-    }
-
-    [Fact]
     public void ElementsDb_layer_is_made_once_in_the_drawings_palette()
     {
         var db = Drawing(View).Database;

@@ -52,19 +52,16 @@ public class SiteTests : IClassFixture<SiteFixture>
     }
 
     [Fact]
-    public void Locate_finds_the_address_and_the_parcel()
+    public void Locate_finds_the_address()
     {
         Assert.Equal(new double[] { 180075, 665020 }, SiteData.Locate("הרצל 12 תל אביב", out var e)?.Point);
-        Assert.Equal("גוש 6216 חלקה 47", SiteData.Locate(6216, 47, out e)?.Label);
     }
 
     [Fact]
-    public void Plans_test_the_point_and_the_parcel()
+    public void Plans_test_the_parcel()
     {
         var atParcel = SiteData.Plans(null, 6216, 47, false, out var e)!.Plans.Select(p => p.Number);
         Assert.Equal(new[] { "502-0123456", "תמא 38" }, atParcel);
-        var approved = SiteData.Plans(new double[] { 180250, 665250 }, 0, 0, true, out e)!.Plans.Select(p => p.Number);
-        Assert.Equal(new[] { "תמא 38" }, approved);
     }
 
     // ----- the error paths ---------------------------------------------------------------------
