@@ -17,7 +17,8 @@ namespace Elvabex.Core
     // file rebuilds.
     public static class ErrorReport
     {
-        private const string Url = "https://errors.example/api/plugin/error";
+        // The reports go to ELVABEX_ERRORS when set, else to the production address.
+        private static string Url => (Environment.GetEnvironmentVariable("ELVABEX_ERRORS") ?? "https://errors.example").TrimEnd('/') + "/api/plugin/error";
         public const int MaxPerSession = 5;
         public const int MaxText = 4000;
         public const int MaxLog = 19900;

@@ -63,7 +63,7 @@ public static class SiteData
             if (!allowGuestData && !R3.SignedIn) { error = R3.SignInFirst; return null; }
             error = R3.Call(method, path, body, timeout, out var status, out var any, content);
             if (error is not null) return null;                       // the surface already resolved what is wrong
-            if (soft && status == 404) { Log.Write($"site: {path} not on this site"); return null; }
+            if (soft && status == 404 && Json.Str(any, "error") is null) { Log.Write($"site: {path} not on this site"); return null; }
             if (status != 200 || (needOk && !Json.Bool(any, "ok")))
             {
                 error = Json.Str(any, "error") ?? $"{Unusual} (HTTP {status})";

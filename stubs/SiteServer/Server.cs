@@ -108,6 +108,7 @@ public static partial class SiteServer
         var p = r.Path;
         if (p == "/api/health") return Ok(new JsonObject { ["mock"] = true });
         if (p == "/api/auth/signin") return SignIn(r.Body);
+        if (p == "/api/plugin/error") { Console.WriteLine($"error report: {S(r.Body, "area")} {S(r.Body, "command")}: {S(r.Body, "text")}"); return Ok(); }
         var email = r.Token != null && Tokens.TryGetValue(r.Token, out var e) ? e : null;
         if (email == null && p != "/api/site/data/search") return Fail(401, "צריך להתחבר לחשבון ELVABEX.");
         if (p == "/api/auth/signout") { Tokens.Remove(r.Token); return Ok(); }
