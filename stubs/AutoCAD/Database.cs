@@ -229,15 +229,25 @@ public sealed class Database : IDisposable
     }
 
     /// <summary>Copies the objects into the owner's database: entities into the owner block, records
-    /// into their table (a name already there is kept as it is). What they use comes with them.</summary>
+    /// into their table. A block name already there is kept as it is, or with Replace takes the copied
+    /// block's entities. What they use comes with them.</summary>
     public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping,
         DuplicateRecordCloning cloning, bool deferTranslation)
     {
         var c = new Copier(this, id.Database, mapping.map, whole: false);
+        var blocks = (BlockTable)id.Database.BlockTableId.Object;
         foreach (var src in identifiers)
         {
             if (mapping.map.ContainsKey(src)) continue;
-            if (src.Object is SymbolTableRecord) c.Id(src);
+            if (cloning == DuplicateRecordCloning.Replace && src.Object is BlockTableRecord b && blocks.Has(b.Name))
+            {
+                var mine = (BlockTableRecord)blocks[b.Name].Object;
+                foreach (var e in mine) e.Object.Erase();
+                mapping.map[src] = mine.ObjectId;
+                mine.Origin = b.Origin;
+                foreach (var e in b) c.Copy(e, mine.ObjectId);
+            }
+            else if (src.Object is SymbolTableRecord) c.Id(src);
             else c.Copy(src, id);
         }
     }

@@ -2,6 +2,8 @@
 // thing): a layout is a named paper space with its plot settings; the layout manager works on the
 // working database; the plot settings validator just records what it is told.
 using System.Collections.Specialized;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
@@ -61,8 +63,16 @@ public sealed class Layout : PlotSettings
     public ObjectIdCollection GetViewports() =>
         new(((BlockTableRecord)BlockTableRecordId.Object).Cast<ObjectId>().Where(id => id.Object is Viewport));
 
-    /// <summary>Nothing to set up here: the layout has what was put on it.</summary>
-    public void Initialize() { }
+    /// <summary>Gives a layout without viewports its paper viewport: the whole sheet of its media, turned
+    /// with the plot rotation.</summary>
+    public void Initialize()
+    {
+        if (GetViewports().Count > 0) return;
+        var mm = Regex.Match(CanonicalMediaName, @"\(([\d.]+)_x_([\d.]+)_");
+        double w = double.Parse(mm.Groups[1].Value, CultureInfo.InvariantCulture), h = double.Parse(mm.Groups[2].Value, CultureInfo.InvariantCulture);
+        if (PlotRotation == PlotRotation.Degrees090) (w, h) = (h, w);
+        ((BlockTableRecord)BlockTableRecordId.Object).AppendEntity(new Viewport { CenterPoint = new Point3d(w / 2, h / 2, 0), Width = w, Height = h });
+    }
 
     internal override void Relink(Copier c)
     {

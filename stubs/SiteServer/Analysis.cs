@@ -39,9 +39,16 @@ public static partial class SiteServer
         int n = (int)Math.Clamp(D(b, "classes") ?? D(cl, "default").Value, D(cl, "min").Value, D(cl, "max").Value);
         var palette = A(stats, "palettes").FirstOrDefault(p => S(p, "id") == S(b, "palette")) ?? A(stats, "palettes")[0];
         var values = areas.Select(f => D(f["properties"], id).Value).OrderBy(v => v).ToList();
-        int ClassOf(double v) => values.Count == 0 ? 0 : S(b, "method") == "equal"
-            ? (int)Math.Min(n - 1, values[^1] == values[0] ? 0 : (v - values[0]) / (values[^1] - values[0]) * n)
-            : Math.Min(n - 1, values.IndexOf(v) * n / values.Count);
+        // The class limits: equal steps between the lowest and highest value, or the values at equal steps
+        // along the sorted list (between two values in proportion); a value is in the class whose limits hold it.
+        double Limit(int i)
+        {
+            if (S(b, "method") == "equal") return values[0] + (values[^1] - values[0]) * i / n;
+            double at = (values.Count - 1) * (double)i / n;
+            int k = (int)at;
+            return k + 1 < values.Count ? values[k] + (at - k) * (values[k + 1] - values[k]) : values[k];
+        }
+        int ClassOf(double v) => Enumerable.Range(1, n - 1).Count(i => v >= Limit(i));
 
         var outLayers = new JsonArray();
         var acad = new JsonArray();
@@ -49,7 +56,7 @@ public static partial class SiteServer
         {
             var colour = Blend(S(palette, "from"), S(palette, "to"), n == 1 ? 1 : (double)i / (n - 1));
             var mine = areas.Where(f => ClassOf(D(f["properties"], id).Value) == i).ToList();
-            var range = mine.Count == 0 ? "" : " " + mine.Min(f => D(f["properties"], id)) + "–" + mine.Max(f => D(f["properties"], id));
+            var range = values.Count == 0 ? "" : " " + Math.Round(Limit(i), 1) + "–" + Math.Round(Limit(i + 1), 1);
             acad.Add(AcadLayer("stats.c" + (i + 1), S(variable, "name_he") + range, "polygon", colour, colour, true));
             outLayers.Add(new JsonObject
             {

@@ -26,7 +26,10 @@ public static partial class SiteServer
         {
             case "pull": return Manifest(project, area);
             case "pull/geometry":
-                var answer = Answer(A(r.Body, "items").Select(x => (string)x), area, false, 0);
+                var asked = A(r.Body, "items").Select(x => (string)x).ToList();
+                var tables = A(project, "tables");
+                var answer = Answer(asked.Where(k => tables.All(t => S(t, "id") != k)), area, false, 0);
+                answer["tables"] = Arr(tables.Where(t => asked.Contains(S(t, "id"))).Select(t => t.DeepClone()));
                 var keys = A(answer, "layers").Select(l => S(l, "id")).ToList();
                 answer["catalog"] = new JsonObject
                 {
@@ -59,7 +62,8 @@ public static partial class SiteServer
         return NoRoute(r.Path);
     }
 
-    /// <summary>Each layer that can be pulled, with how many of its features lie in the project's area.</summary>
+    /// <summary>Each layer that can be pulled, with how many of its features lie in the project's area, and the
+    /// project's tables with their rows.</summary>
     static (int, JsonNode) Manifest(JsonNode project, List<List<double[]>> area)
     {
         var items = new JsonArray();
@@ -72,6 +76,8 @@ public static partial class SiteServer
                 ["reason"] = count > 0 ? null : "אין נתונים בתחום הפרויקט.", ["count"] = count,
             });
         }
+        foreach (var t in A(project, "tables"))
+            items.Add(new JsonObject { ["key"] = S(t, "id"), ["group"] = "tables", ["name"] = S(t, "title"), ["state"] = "ready", ["count"] = A(t, "rows").Count });
         return Ok(new JsonObject
         {
             ["project"] = new JsonObject { ["id"] = S(project, "id"), ["name"] = S(project, "name") },

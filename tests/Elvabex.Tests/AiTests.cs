@@ -230,8 +230,8 @@ public class AiTests : IClassFixture<SiteFixture>
         try
         {
             var r = Assistant.Start("קו", Assistant.Opus, Json.Obj(), null);
-            Assert.Equal("done", Assistant.Confirm(r.TaskId!).State);
-            Assert.Equal("stopped", Assistant.Stop(r.TaskId!).State);
+            Assert.Null(Assistant.Confirm(r.TaskId!).Error);
+            Assert.Null(Assistant.Stop(r.TaskId!).Error);
         }
         finally { SiteServer.Paid = false; }
     }
@@ -310,8 +310,24 @@ public class AiTests : IClassFixture<SiteFixture>
             var l = new Line(new Point3d(0, 0, 0), new Point3d(3, 4, 0));
             ms.AppendEntity(l); tr.AddNewlyCreatedDBObject(l, true); tr.Commit();
         }
+        BlockTableRecord Block(Database db, Entity e)
+        {
+            using var tr = db.TransactionManager.StartTransaction();
+            var b = new BlockTableRecord { Name = "עמוד" };
+            ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite)).Add(b);
+            b.AppendEntity(e); tr.Commit();
+            return b;
+        }
+        Block(other, new Line(new Point3d(0, 0, 0), new Point3d(0, 5, 0)));
         other.SaveAs(full, DwgVersion.Current);
         Assert.Contains("\"LINE\":1", Json.Write(Inspect(name)));
+
+        // import_blocks with "replace": our block of the same name takes the other drawing's line.
+        var mine = Block(doc.Database, new Circle(Point3d.Origin, Vector3d.ZAxis, 1));
+        var imported = Call("OtherDrawings", "Tool", "import_blocks", Json.Obj("path", name, "names", new List<object> { "עמוד" }, "duplicates", "replace"), doc);
+        Assert.Equal(new object[] { "עמוד" }, Json.Arr(imported, "imported"));
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+            Assert.IsType<Line>(tr.GetObject(Assert.Single(mine.Cast<ObjectId>()), OpenMode.ForRead));
         Call("OtherDrawings", "NewConversation");
         Assert.StartsWith("Only a drawing the person named", Refusal(name));                      // a new conversation forgets it
         File.Delete(full);

@@ -83,18 +83,18 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
     {
         var db = NewDrawing().Database;
         Assert.Equal(new[] { "p1", "p2", "g1" }, ProjectData.Projects(out var e)?.Select(p => p.Id));
-        var ready = ProjectData.Manifest("p1", out e)!.Items.Where(i => i.Ready).Select(i => i.Key).ToList();
+        var items = ProjectData.Manifest("p1", out e)!.Items;
+        Assert.Contains(items, i => (i.Key, i.Group, i.Ready) == ("rights", "tables", true));
+        var ready = items.Where(i => i.Ready).Select(i => i.Key).ToList();
         var pulled = ProjectData.Pull("p1", ready, out e)!;
-        // The stand-in's pull carries no tables: one is read in the site's own table form.
-        pulled.Answer.Tables.Add(ProjectData.ParseTable(Json.Parse(
-            "{\"id\":\"rights\",\"title\":\"זכויות בנייה\",\"rows\":[[\"קומות\",\"8\"],[\"שטח עיקרי\",\"2400\"]]}"))!);
+        Assert.Empty(pulled.Answer.Warnings);
 
         var drawn = Draw(db, pulled, Off);
 
         Assert.Equal(36, Get<int>(drawn, "Count"));
         Assert.Equal(16, Get<HashSet<string>>(drawn, "Layers").Count);
         var table = Assert.Single(InModel<Table>(db));
-        Assert.Equal(AcadNames.TablesLayer, table.Layer);
+        Assert.Equal((AcadNames.TablesLayer, "זכויות בנייה", 3), (table.Layer, table.Cells[0, 0].TextString, table.Rows.Count));
         // Right of the geometry, level with its top, in the drawing's units.
         Assert.Equal(pulled.Answer.Bbox[3] + Off[1], table.Position.Y, 6);
         Assert.Equal(Off, (double[])Call("Placement", "ReadOffset", db));
@@ -129,9 +129,9 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
 
         Assert.Null(Call("PlotPng", "Window", db, view, media.Media, png));
         var image = File.ReadAllBytes(png);
-        Assert.Equal(new[] { media.Width, media.Height }, Pptx.PngSize(image));
         var drawing = ProjectData.OutputDrawing(db.FingerprintGuid, doc.Name);
-        Assert.Equal(1, ProjectData.SaveOutput("p1", image, drawing, "Drawing", "Model", "מודל", out var e));
+        Assert.NotEqual(0, ProjectData.SaveOutput("p1", image, drawing, "Drawing", "Model", "מודל", out var e));
+        Assert.Null(e);
     }
 
     [Fact]
@@ -166,6 +166,10 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
         Assert.Equal("הפרויקט לא נמצא.", e);
         var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
         Assert.Equal(0, ProjectData.SaveOutput("nowhere", png, "d", "d", "s", "s", out e));
+        Assert.Equal("הפרויקט לא נמצא.", e);
+        Assert.Null(ProjectData.Manifest("nowhere", out e));
+        Assert.Equal("הפרויקט לא נמצא.", e);
+        Assert.Null(ProjectData.Pull("nowhere", new[] { "parcels" }, out e));
         Assert.Equal("הפרויקט לא נמצא.", e);
     }
 

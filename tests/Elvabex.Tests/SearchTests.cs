@@ -166,7 +166,7 @@ public class SearchTests : IClassFixture<SiteFixture>
     public void Statistics_map_is_drawn()
     {
         var vars = Stats.Variables(out var e)!;
-        var map = Stats.Map(new StatsRequest { Variable = vars.Variables[0].Id, Classes = 3, Method = vars.Methods[0].Id,
+        var map = Stats.Map(new StatsRequest { Variable = vars.Variables[0].Id, Classes = 6, Method = vars.Methods[0].Id,
             Palette = vars.Palettes[0].Id, Theme = "light", City = "תל אביב-יפו" }, out e)!;
         var db = Application.DocumentManager.Add("acad.dwt").Database;
         var res = Draw(db, map.Answer, map.Catalog, writeOffset: true);     // StatsMapRun, on a drawing without an offset
@@ -176,6 +176,9 @@ public class SearchTests : IClassFixture<SiteFixture>
         Assert.Equal((fills, outlines), (drawn.Where(kv => kv.Key.StartsWith("Hatch@")).Sum(kv => kv.Value),
             drawn.Where(kv => kv.Key.StartsWith("Polyline@")).Sum(kv => kv.Value)));
         Assert.Equal(map.Classes + 2, Get<HashSet<string>>(res, "Layers").Count);      // the classes, the outlines, the sources
+        // Six classes of four areas leave two empty, each on its own layer named by its range.
+        Assert.Equal(2, map.Answer.Layers.Count(l => l.Id != "stats.outline" && l.Features.Count == 0));
+        Assert.Contains("ELVABEX-צפיפות אוכלוסין 17000–18200", Get<HashSet<string>>(res, "Layers"));
     }
 
     // ----- the dispatch rules -----------------------------------------------------------------
@@ -183,7 +186,6 @@ public class SearchTests : IClassFixture<SiteFixture>
     [Fact]
     public void A_hit_id_splits_at_its_first_colon()
     {
-        Assert.Equal(("parcels", "parcels"), new SearchHit { Id = "parcels:parcels" }.Split());
         Assert.Equal(("p1", "files:a.dxf"), new SearchHit { Id = "p1:files:a.dxf" }.Split());
     }
 

@@ -82,6 +82,7 @@ public class SheetTests
         var r = Sheet(db, "סצנה 1", "A3", true, 1000, new double[] { 120, 110 });
 
         Assert.Equal("ELVABEX-סצנה 1", Get<string>(r, "Layout"));
+        Assert.Empty(Get<List<string>>(r, "Notes"));      // the page setup is complete: no viewport added by ELVABEX
         var lo = Layout(db, "ELVABEX-סצנה 1");
         Assert.Equal(("DWG To PDF.pc3", "ISO_full_bleed_A3_(420.00_x_297.00_MM)", PlotRotation.Degrees000, StdScaleType.StdScale1To1),
             (lo.PlotConfigurationName, lo.CanonicalMediaName, lo.PlotRotation, lo.StdScaleType));
