@@ -91,7 +91,7 @@ public class SearchTests : IClassFixture<SiteFixture>
         var zip = folder + ".zip";
         File.Delete(zip);
         ZipFile.CreateFromDirectory(folder, zip);
-        var pack = Serve(File.ReadAllBytes(zip), url => Mamag.Load(url, out e))!;
+        var pack = SiteFixture.Serve(File.ReadAllBytes(zip), site => Mamag.Load(site + "/pack", out e))!;
         Assert.Equal((1, 1), (pack.Layers.Count, pack.Images.Count));
         var (mamag, mamagCat) = Mamag.ToAnswer(pack.Layers);
         var lot = Assert.Single(Assert.Single(mamag.Layers).Features);
@@ -231,23 +231,5 @@ public class SearchTests : IClassFixture<SiteFixture>
         Assert.Null(e);
         Assert.Empty(a.Hits);
         Assert.Empty(a.Warnings);
-    }
-
-    /// <summary>Answers one request on a loopback port with the bytes given, while ask runs.</summary>
-    static T Serve<T>(byte[] body, Func<string, T> ask)
-    {
-        int port = SiteFixture.FreePort();
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        var answer = Task.Run(() =>
-        {
-            var c = http.GetContext();
-            c.Response.OutputStream.Write(body);
-            c.Response.Close();
-        });
-        var v = ask($"http://127.0.0.1:{port}/pack");
-        answer.Wait();
-        return v;
     }
 }

@@ -29,6 +29,24 @@ public sealed class SiteFixture : IDisposable
         return port;
     }
 
+    /// <summary>Answers one request on a loopback port with the bytes given, while ask runs with its address.</summary>
+    public static T Serve<T>(byte[] body, Func<string, T> ask)
+    {
+        int port = SiteFixture.FreePort();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        var answer = Task.Run(() =>
+        {
+            var c = http.GetContext();
+            c.Response.OutputStream.Write(body);
+            c.Response.Close();
+        });
+        var v = ask($"http://127.0.0.1:{port}");
+        answer.Wait();
+        return v;
+    }
+
     public void Dispose()
     {
         R3.SignOut();
@@ -77,24 +95,17 @@ public class SiteTests : IClassFixture<SiteFixture>
     [Fact]
     public void A_malformed_answer_is_unusual()
     {
-        int port = SiteFixture.FreePort();
-        using var odd = new HttpListener();
-        odd.Prefixes.Add($"http://127.0.0.1:{port}/");
-        odd.Start();
-        var answer = Task.Run(() =>
-        {
-            var c = odd.GetContext();
-            c.Response.OutputStream.Write("{\"ok\":true,\"sources\":[{\"id\":\"x\"}]}"u8);
-            c.Response.Close();
-        });
         var site = Environment.GetEnvironmentVariable("ELVABEX_SITE");
-        Environment.SetEnvironmentVariable("ELVABEX_SITE", $"http://127.0.0.1:{port}");
+        string? e = null;
         try
         {
-            Assert.Null(SiteData.Layers(out var e));
+            Assert.Null(SiteFixture.Serve("{\"ok\":true,\"sources\":[{\"id\":\"x\"}]}"u8.ToArray(), odd =>
+            {
+                Environment.SetEnvironmentVariable("ELVABEX_SITE", odd);
+                return SiteData.Layers(out e);
+            }));
             Assert.Equal(SiteData.Unusual, e);
         }
         finally { Environment.SetEnvironmentVariable("ELVABEX_SITE", site); }
-        answer.Wait();
     }
 }
