@@ -174,7 +174,7 @@ public static class Assistant
     public static string? OneLine(string? code)
     {
         if (string.IsNullOrWhiteSpace(code)) return null;
-        string code2 = string.Join(" ", code.Replace("\r", "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith(";")));
+        string code2 = string.Join(" ", NoComments(code.Replace("\r", "")).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith(";")));
         if (!code2.StartsWith("(")) return null;
         int depth = 0; bool str = false;
         for (int i = 0; i < code2.Length; i++)
@@ -185,5 +185,22 @@ public static class Assistant
             if (ch == '(') depth++; else if (ch == ')' && --depth < 0) return null;
         }
         return depth == 0 && !str ? code2 : null;
+    }
+
+    /// <summary>The code with each comment, from a semicolon outside a string to the end of its line, left out</summary>
+    static string NoComments(string code)
+    {
+        var sb = new System.Text.StringBuilder();
+        bool str = false, comment = false;
+        for (int i = 0; i < code.Length; i++)
+        {
+            char ch = code[i];
+            if (comment) { if (ch == '\n') { comment = false; sb.Append(ch); } continue; }
+            if (str) { sb.Append(ch); if (ch == '\\' && i + 1 < code.Length) sb.Append(code[++i]); else if (ch == '"') str = false; continue; }
+            if (ch == ';') { comment = true; continue; }
+            if (ch == '"') str = true;
+            sb.Append(ch);
+        }
+        return sb.ToString();
     }
 }

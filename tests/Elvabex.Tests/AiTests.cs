@@ -205,6 +205,7 @@ public class AiTests : IClassFixture<SiteFixture>
             "create_circle", "create_text", "set_layer", "create_line", "insert_elvabex_block", "insert_elvabex_block", "create_line" });
         Assert.IsType<Line>(Assert.Single(Entities(db)));
         Assert.False((bool)Call("AiTools", "Handles", "run_lisp"));                             // AiRun asks the person
+        Assert.Equal("(setq a 1) (setq b \";\")", Assistant.OneLine("(setq a 1) ; one\n(setq b \";\")"));      // its code on one line, the comment left out
         Assert.False((bool)Call("AiTools", "Handles", "zoom"));
     }
 
