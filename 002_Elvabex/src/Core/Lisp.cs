@@ -334,7 +334,7 @@ namespace Elvabex.Core
                     // Every text argument is checked, not only the first, so a later "XREF" after
                     // "_.LINE" is also refused.
                     if (BlockedInTool(t)) return t.TrimStart('_', '.', '-', '\'', '+').ToUpperInvariant() + " is not allowed in a saved command";
-                    if (DeniedSysvars.Contains(t)) return t.ToUpperInvariant() + " may not be changed by a saved command";
+                    if (DeniedSysvars.Contains(t.TrimStart('_', '.', '-', '\'', '+'))) return t.TrimStart('_', '.', '-', '\'', '+').ToUpperInvariant() + " may not be changed by a saved command";
                 }
             }
             else if (h == "SETVAR")
