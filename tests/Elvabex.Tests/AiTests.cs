@@ -298,6 +298,9 @@ public class AiTests : IClassFixture<SiteFixture>
         Call("OtherDrawings", "NewConversation");
         Assert.Equal("only files on this computer or the office network, not web addresses", Refusal("https://x/other.dwg"));
         Assert.StartsWith("Only a drawing the person named in this conversation", Refusal(name));
+        Call("OtherDrawings", "Said", "ההערות ב-C:\\notes\\read.txt, השרטוט ב-" + name);                       // a drawing after a path that is no drawing
+        Assert.Equal("the file " + full + " was not found", Refusal(name));
+        Call("OtherDrawings", "NewConversation");
         Call("OtherDrawings", "Said", "תעתיק את הבלוקים מ-" + name.Replace('\\', '/') + " בבקשה");       // another spelling of the same path
         Assert.Equal("the file " + full + " was not found", Refusal(name));
         File.WriteAllText(full, "x");

@@ -26,10 +26,10 @@ public static class OtherFile {
   static readonly HashSet<string> Devices = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     { "CON", "PRN", "AUX", "NUL", "CONIN$", "CONOUT$", "CLOCK$" };
 
-  // A path written in a text: <drive-letter>: or \\server, then ...\name.dwg|dxf. Anything looser is
+  // A path written in a text: <drive-letter>: or \\server (//server), then ...\name.dwg|dxf. Anything looser is
   // rejected again by Normalize.
   static readonly Regex InText = new Regex(
-    @"(?:[A-Za-z]:|\\\\[^\\/:*?""<>|\s]+)[\\/][^""<>|\r\n*?]*?\.(?:dwg|dxf)(?![A-Za-z0-9])",
+    @"(?:[A-Za-z]:|[\\/]{2}[^\\/:*?""<>|\s]+)[\\/][^""<>|\r\n*?:]*?\.(?:dwg|dxf)(?![A-Za-z0-9])",
     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
   // Parts of class names that link an outside file.
