@@ -127,7 +127,8 @@ namespace Elvabex.Core
                 {
                     // The snapshot is taken before asking, so uses counted while the request is
                     // out are not in sent and stay in the file after UsageSent.
-                    var sent = UsageSnapshot();
+                    var sent = UsageSnapshot().OrderBy(kv => kv.Key, StringComparer.Ordinal)
+                        .Take(60).ToDictionary(kv => kv.Key, kv => kv.Value);
                     var answer = ask(UsageQuery(sent));
                     // Only a reply with ok true changes anything. Any other reply keeps the cached
                     // values and leaves the timestamp as it was, so the next Check asks again.
@@ -233,7 +234,9 @@ namespace Elvabex.Core
                         counts[parts[0]] = count;
                 }
             }
-            catch { }
+            catch (FileNotFoundException) { }
+            catch (DirectoryNotFoundException) { }
+            catch { return null; }
             return counts;
         }
 
@@ -263,6 +266,7 @@ namespace Elvabex.Core
             lock (usageGate)
             {
                 var d = ReadUsage();
+                if (d == null) return;
                 int c;
                 d.TryGetValue(name, out c);
                 // Each count stops at 9999, which keeps every pair in the query at most four
@@ -274,7 +278,7 @@ namespace Elvabex.Core
 
         public static Dictionary<string, int> UsageSnapshot()
         {
-            lock (usageGate) return ReadUsage();
+            lock (usageGate) return ReadUsage() ?? new Dictionary<string, int>();
         }
 
         // The part sent, as one ?used= value: name:count, by name, sixty at
@@ -293,6 +297,7 @@ namespace Elvabex.Core
             lock (usageGate)
             {
                 var d = ReadUsage();
+                if (d == null) return;
                 foreach (var kv in sent)
                 {
                     int now;
