@@ -552,7 +552,7 @@ internal static class AiLocal
 
             var info = Spawn.Info(program, l.Args, data);
             Log.Write("ai-local: start " + p + " turn " + turns);
-            var proc = Process.Start(info);
+            using var proc = Process.Start(info);
             job = proc;
             // Stop pressed before job was set only raised the flag, so the process is killed here
             // as soon as it exists.
