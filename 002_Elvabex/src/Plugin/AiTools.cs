@@ -212,7 +212,8 @@ namespace Elvabex.Plugin
             // from SetDatabaseDefaults; a given name is trimmed first.
             if (!string.IsNullOrWhiteSpace(layer))
                 // A new caller-supplied layer gets color 7.
-                e.LayerId = Layer(tr, db, layer.Trim(), 7);
+                try { e.LayerId = Layer(tr, db, layer.Trim(), 7); }
+                catch { e.Dispose(); throw; }
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             ms.AppendEntity(e);
             // Registers the new entity with the transaction so it is committed or discarded
