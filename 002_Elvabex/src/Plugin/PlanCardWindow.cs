@@ -45,9 +45,10 @@ namespace Elvabex.Plugin
         private readonly List<CheckBox> mamagBoxes = new List<CheckBox>();
         private readonly List<CheckBox> imageBoxes = new List<CheckBox>();
         /// <summary>
-        /// Stays null until the layer catalog has loaded. Ready treats null as not yet loaded.
+        /// Stays null until the layer catalog has loaded, and also when loading it fails.
         /// </summary>
         private Catalog mirrorCatalog;
+        private bool mirrorWaiting = true;
         /// <summary>
         /// Set to false by LoadMamag once it finishes, whether it succeeds or fails. Until then
         /// Ready keeps the import button disabled.
@@ -171,12 +172,14 @@ namespace Elvabex.Plugin
         {
             string err = null;
             mirrorCatalog = await Task.Run(() => SiteData.Layers(out err));
+            mirrorWaiting = false;
             var plans = mirrorCatalog?.Find("plans");
             if (plans == null)
             {
                 // Inserting at index 0 keeps layer content above the data-file section, which
                 // LoadMamag appends to the same panel.
                 what.Children.Insert(0, Theme.Note(err ?? "לא הצלחתי לקרוא את שכבות התוכנית."));
+                Ready();
                 return;
             }
             var list = new StackPanel();
@@ -234,7 +237,7 @@ namespace Elvabex.Plugin
         private void Ready()
         {
             // Both background loads must be finished; either one may call this first.
-            if (!mamagWaiting && mirrorCatalog != null) add.IsEnabled = true;
+            if (!mamagWaiting && !mirrorWaiting) add.IsEnabled = true;
         }
 
         private async Task Import()
