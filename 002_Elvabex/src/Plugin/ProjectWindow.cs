@@ -165,6 +165,7 @@ internal sealed class ProjectWindow : Window
             return;
         }
         manifest = data;
+        Say("");
 
         var groups = new[] { ("geometry", "גיאומטריה"), ("tables", "טבלאות") };
         foreach (var (group, label) in groups)
