@@ -184,7 +184,7 @@ internal static class ElementsDb
     {
         en.SetDatabaseDefaults(db);
         en.Layer = "0";
-        en.ColorIndex = 0;                                    // the host layer's colour
+        en.ColorIndex = 256;                                // the host layer's colour
         b.AppendEntity(en);
         tr.AddNewlyCreatedDBObject(en, true);
     }
