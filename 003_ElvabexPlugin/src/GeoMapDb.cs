@@ -78,7 +78,7 @@ internal static class GeoMapDb
             }
 
             gl.CoordinateSystem = cs;
-            gl.TypeOfCoordinates = TypeOfCoordinates.CoordinateTypeGeographic;
+            gl.TypeOfCoordinates = TypeOfCoordinates.CoordinateTypeGrid;
             gl.HorizontalUnits = UnitsValue.Meters;
             gl.VerticalUnits = UnitsValue.Meters;
             gl.DesignPoint = new Point3d(design[0], design[1], 0);

@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum TypeOfCoordinates { CoordinateTypeGeographic = 3 }
+public enum TypeOfCoordinates { CoordinateTypeGrid = 2, CoordinateTypeGeographic = 3 }
 
 public enum ScaleEstimationMethod { ScaleEstMethodUnity = 1 }
 
