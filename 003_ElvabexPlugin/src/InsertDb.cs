@@ -28,7 +28,8 @@ internal static class InsertDb
         var list = new List<string>();
         try
         {
-            foreach (UnderlayItem u in Host(k).GetFile(path, null).Items) list.Add(u.Name);
+            using UnderlayFile f = Host(k).GetFile(path, null);
+            foreach (UnderlayItem u in f.Items) list.Add(u.Name);
         }
         catch (System.Exception e) { Log.Write($"insert: items of {path}: {e.Message}"); }
         return list;

@@ -824,10 +824,11 @@ public sealed class UnderlayItem
     internal UnderlayItem(string name) { Name = name; }
 }
 
-public sealed class UnderlayFile
+public sealed class UnderlayFile : IDisposable
 {
     public IEnumerable<UnderlayItem> Items { get; }
     internal UnderlayFile(IEnumerable<UnderlayItem> items) { Items = items; }
+    public void Dispose() { }
 }
 
 /// <summary>Reads the items of an underlay file: a PDF's pages by number (counted from its page
