@@ -145,7 +145,8 @@ internal static class InsertRun
         if (kind == InsertFile.Kind.Raster)
             try
             {
-                var dec = System.Windows.Media.Imaging.BitmapDecoder.Create(new Uri(path),
+                using var input = System.IO.File.OpenRead(path);
+                var dec = System.Windows.Media.Imaging.BitmapDecoder.Create(input,
                     System.Windows.Media.Imaging.BitmapCreateOptions.DelayCreation,
                     System.Windows.Media.Imaging.BitmapCacheOption.None);
                 pages = dec.Frames.Count;
