@@ -95,7 +95,11 @@ namespace Elvabex.Plugin
         public static void Zoom(Autodesk.AutoCAD.ApplicationServices.Document doc, double[] b)
         {
             using var v = doc.Editor.GetCurrentView();
-            v.CenterPoint = new Point2d((b[0] + b[2]) / 2 - v.Target.X, (b[1] + b[3]) / 2 - v.Target.Y);
+            var w2v = (Matrix3d.Rotation(-v.ViewTwist, v.ViewDirection, v.Target) *
+                       Matrix3d.Displacement(v.Target - Point3d.Origin) *
+                       Matrix3d.PlaneToWorld(v.ViewDirection)).Inverse();
+            var vc = new Point3d((b[0] + b[2]) / 2, (b[1] + b[3]) / 2, 0).TransformBy(w2v);
+            v.CenterPoint = new Point2d(vc.X, vc.Y);
             var need = (b[2] - b[0]) * 1.15;
             var needH = (b[3] - b[1]) * 1.15;
             var aspect = v.Width / Math.Max(1e-9, v.Height);
