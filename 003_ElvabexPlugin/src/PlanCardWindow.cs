@@ -111,17 +111,19 @@ sealed class PlanCardWindow : Window
     public List<string> Notes = [];
 
     Catalog mirrorCatalog;
-    bool mamagWaiting = true;
+    bool mamagWaiting = true, mirrorWaiting = true;
 
     async Task LoadMirror(PlanCardInfo c)
     {
         string err = null;
         var cat = await Task.Run(() => SiteData.Layers(out err));
         mirrorCatalog = cat;
+        mirrorWaiting = false;
         var layer = mirrorCatalog?.Find("plans");
         if (layer == null)
         {
             what.Children.Insert(0, Theme.Note(err ?? "לא הצלחתי לקרוא את שכבות התוכנית."));
+            Ready();
             return;
         }
         var list = new StackPanel();
@@ -171,7 +173,7 @@ sealed class PlanCardWindow : Window
         Ready();
     }
 
-    void Ready() { if (!mamagWaiting && mirrorCatalog != null) add.IsEnabled = true; }
+    void Ready() { if (!mamagWaiting && !mirrorWaiting) add.IsEnabled = true; }
 
     readonly bool pickWhat;
     readonly StackPanel what = new();
@@ -195,6 +197,7 @@ sealed class PlanCardWindow : Window
                 PlanNumbers = [Info.Number],
                 ApprovedOnly = false,
             }, out err, 75));
+            if (!IsVisible) return;
             add.IsEnabled = true;
             if (MirrorAnswer == null) { if (shp.Count == 0 && Images.Count == 0) { Say(err, true); return; } Notes.Add(err); }
             MirrorCat = mirrorCatalog;
