@@ -48,7 +48,8 @@ internal static class SheetDb
 			while (mgr.LayoutExists(name)) name = Sheet.LayoutName(q.Title) + " " + n++;
 			res.Layout = name;
 			ObjectId id = mgr.CreateLayout(name);
-
+			try
+			{
 			using Transaction tr = db.TransactionManager.StartTransaction();
 			Layout lo = (Layout)tr.GetObject(id, OpenMode.ForWrite);
 			PageSetup(lo, q, res);
@@ -85,6 +86,13 @@ internal static class SheetDb
 
 			Furnish(tr, db, space, p, q, visible, res);
 			tr.Commit();
+			}
+			catch
+			{
+				try { mgr.DeleteLayout(name); }
+				catch (Exception e) { Log.Write("sheet: delete layout " + e.Message); }
+				throw;
+			}
 		}
 		finally
 		{
