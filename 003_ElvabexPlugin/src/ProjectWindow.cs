@@ -99,6 +99,7 @@ internal sealed class ProjectWindow : Window
             return;
         }
         manifest = man;
+        Say("");
 
         foreach (var g in new[] { ("geometry", "גיאומטריה"), ("tables", "טבלאות") })
         {
