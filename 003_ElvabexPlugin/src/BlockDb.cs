@@ -89,7 +89,7 @@ internal static class BlockDb
         var ring = new Circle(Point3d.Origin, Vector3d.ZAxis, 0.3);
         ring.SetDatabaseDefaults(db);
         ring.Layer = "0";
-        ring.ColorIndex = 0;                                  // the reference's layer colour
+        ring.ColorIndex = 256;                                // the reference's layer colour
         btr.AppendEntity(ring);
         tr.AddNewlyCreatedDBObject(ring, true);
         var tag = new AttributeDefinition
@@ -100,7 +100,7 @@ internal static class BlockDb
         };
         tag.SetDatabaseDefaults(db);
         tag.Layer = "0";
-        tag.ColorIndex = 0;
+        tag.ColorIndex = 256;
         btr.AppendEntity(tag);
         tr.AddNewlyCreatedDBObject(tag, true);
         return def;
