@@ -2,12 +2,12 @@ using System.Globalization;
 
 namespace Elvabex.Core;
 
-/// <summary>The ELVABEX client for the site's open data (ADR-0415). Every call goes through <see cref="R3.Call"/> and
+/// <summary>The ELVABEX client for the site's open data. Every call goes through <see cref="R3.Call"/> and
 /// either resolves or names what is wrong - never a silent pass.</summary>
 public static class SiteData
 {
     /// <summary>The one Hebrew line the whole feature shows the user when an answer is unusual. It never
-    /// carries a raw exception, a path, or an address (ADR-0356, ADR-0360).</summary>
+    /// carries a raw exception, a path, or an address.</summary>
     public const string Unusual = "השרת של ELVABEX לא ענה כרגיל";
 
     /// <summary>The extraction's transport budget: a request with no answer after this many seconds FAILS.
@@ -38,7 +38,7 @@ public static class SiteData
     public static Answer? Extract(ExtractRequest r, out string? error, int timeoutSeconds = ExtractTimeout)
         => Ask(HttpMethod.Post, "/api/site/data/extract", Body(r), timeoutSeconds, ParseAnswer, out error, needOk: true);
 
-    /// <summary>The v1 body for one ADR-0417 scope. Rounded to a centimetre in the site's own metres - no sub-millimetre
+    /// <summary>The v1 body for one scope. Rounded to a centimetre in the site's own metres - no sub-millimetre
     /// coordinate means anything.</summary>
     public static Dictionary<string, object?> Body(ExtractRequest r)
     {
@@ -90,7 +90,7 @@ public static class SiteData
     static List<double[]>? Points(object? v) => v is List<object> l ? l.Select(P).Where(p => p is not null).Select(p => p!).ToList() : null;
     static List<string> Strings(object? v, string k) => A(v, k).OfType<string>().ToList();
 
-    /// <summary>One drawing: the colours and the pattern (§2). The angle defaults to 0 - a solid fill needs none - so no
+    /// <summary>One drawing: the colours and the pattern. The angle defaults to 0 - a solid fill needs none - so no
     /// layer is refused, and nothing is stamped that the json did not carry.</summary>
     internal static Style? ParseStyle(object? v)
     {
@@ -111,7 +111,7 @@ public static class SiteData
     }
 
     /// <summary>Parse catalog v1 into the shared <see cref="Catalog"/>, so the picker, the drawers and the message build
-    /// do not fork (ADR-0415 v2). null on any shape CAD does not understand: never a part-filled list, and so never a
+    /// do not fork. null on any shape CAD does not understand: never a part-filled list, and so never a
     /// silent pass.</summary>
     public static Catalog? ParseCatalog(object? v)
     {
@@ -190,7 +190,7 @@ public static class SiteData
                         Group = Json.Str(g, "name"),
                         Labels = Json.Bool(raw2, "labels"),
                         MaxSide = D(raw2, "max_side_m"),
-                        // what this layer has IS what is drawn (ADR-0441 v3): the greyed state is the registry's own,
+                        // what this layer has IS what is drawn: the greyed state is the registry's own,
                         // and the reason rides beside it.
                         Available = Json.Bool(raw2, "available"),
                         Unavailable = Json.Str(raw2, "error"),
@@ -208,14 +208,14 @@ public static class SiteData
         return cat;
     }
 
-    /// <summary>One open-data theme as a view of the registry (ADR-0441 v3): its own feature sublayers, in their own groups,
+    /// <summary>One open-data theme as a view of the registry: its own feature sublayers, in their own groups,
     /// under that theme's own title; or - when the registry carries no themes, or the picked layer has none - the category
     /// holding the picked layer, else the fallback category, re-filed under the id. Empty when neither answers.</summary>
     public static Catalog ThemeView(Catalog reg, string id, string fallback, string? layerId = null)
     {
         if (reg is null) return null!;
         var all = reg.Sources.SelectMany(s => s.Layers).ToList();
-        var hit = layerId is null ? null : all.FirstOrDefault(l => l.Id == layerId);     // the dropdown's own answer (ADR-0452)
+        var hit = layerId is null ? null : all.FirstOrDefault(l => l.Id == layerId);     // the dropdown's own answer
         if (all.Any(l => l.Theme is not null) && (hit is null || hit.Theme is not null))
         {
             var theme = hit?.Theme ?? id;
@@ -332,7 +332,7 @@ public static class SiteData
         if (label is not null && labelPt is not null)
         {
             r.Label = label; r.LabelPt = labelPt;
-            // the drawn words and their drawn size (ADR-0456): the AutoCAD text where the server knew one, and a
+            // the drawn words and their drawn size: the AutoCAD text where the server knew one, and a
             // per-label scale of the layer's own size.
             r.LabelAcad = Json.Str(f, "label_acad");
             r.LabelAngle = D(f, "label_angle");

@@ -12,7 +12,7 @@ using Autodesk.Windows;
 using Elvabex.Core;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
-// The import commands (01 Phase 5).
+// The import commands.
 namespace Elvabex.Plugin
 {
     // ── Commands ──────────────────────────────────────────────────────
@@ -150,7 +150,7 @@ namespace Elvabex.Plugin
                     return;
                 }
 
-                // The model space check (01 Phase 5b).
+                // The model space check.
                 if (!Placement.InModel())
                 {
                     Say("עברו למרחב המודל כדי לייבא.");
@@ -165,7 +165,7 @@ namespace Elvabex.Plugin
                 var where = Itm.Decide(offset != null, Placement.Empty(db), viewCentre);
                 double[] offer = where == Itm.Placement.Stored ? offset
                                : where == Itm.Placement.ViewCentre ? new double[2] : null;
-                // What the drawing's symbols are made of (01 §9.7).
+                // What the drawing's symbols are made of.
                 string statedPalette = Placement.ReadPalette(db);
                 var picker = new PickerWindow(id, title, PluginApp.Dark(), offer, where != Itm.Placement.SiteOrigin,
                     statedPalette,
@@ -179,7 +179,7 @@ namespace Elvabex.Plugin
                 // Resolved once: the rest of this import and the zoom both read it.
                 var use = picker.NewOffset ?? offer;
 
-                // The symbology import (01 §9): colours apply to the features the stored
+                // The symbology import: colours apply to the features the stored
                 // analysis already classified. Its own path, leaving the catalogue import
                 // below unchanged.
                 if (picker.Colours != null)

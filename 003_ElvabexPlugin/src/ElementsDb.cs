@@ -4,9 +4,9 @@ using Elvabex.Core;
 
 namespace Elvabex.Plugin;
 
-/// <summary>ELEMENTS-1 Pass C/D — what the shape-and-text data becomes inside AutoCAD.
+/// <summary>What the shape-and-text data becomes inside AutoCAD.
 ///
-///   LAND-USE    a block carries NO geometry, only the attribute (Pass B), so the colour comes
+///   LAND-USE    a block carries NO geometry, only the attribute, so the colour comes
 ///               from a closed hatch drawn under it, in a layer named after the block it serves.
 ///   everything  else is ONE block per element, tagged ELVABEX so the panel can find it;
 ///               its outline sits on layer 0 and takes the host layer's colour (ByLayer), so a
@@ -53,7 +53,7 @@ internal static class ElementsDb
         => InDb(db, tr => Place(tr, db, (BlockTableRecord)tr.GetObject(space, OpenMode.ForWrite),
             e, at, scale, rotation, values, Layer(tr, db, e.BlockName, Colour(e))));
 
-    /// <summary>Colour a LAND-USE ring (Pass C).</summary>
+    /// <summary>Colour a LAND-USE ring.</summary>
     public static int LandUse(Database db, ObjectId space, List<double[]> ring, Elvabex.Core.LandUse u,
         double[] at, double scale)
     {
@@ -179,7 +179,7 @@ internal static class ElementsDb
         }
     }
 
-    /// <summary>A block's own entities live on layer 0 — only an INSERT carries a layer (Pass D).</summary>
+    /// <summary>A block's own entities live on layer 0 — only an INSERT carries a layer.</summary>
     private static void Add(Transaction tr, Database db, BlockTableRecord b, Entity en)
     {
         en.SetDatabaseDefaults(db);

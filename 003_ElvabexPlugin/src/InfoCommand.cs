@@ -22,7 +22,7 @@ namespace Elvabex.Plugin
         public void InfoCmd() => InfoRun.Run();
     }
 
-    // ── The information panel (01 Phase 6) ────────────────────────────
+    // ── The information panel ────────────────────────────
     //
     // A picking tool, like the import buttons, not a toggle.
     internal static class InfoRun
@@ -61,7 +61,7 @@ namespace Elvabex.Plugin
                 var doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
 
-                // The model space check (01 Phase 5b).
+                // The model space check.
                 if (!Placement.InModel())
                 {
                     SheetBar.Say("עברו למרחב המודל (או לחלון של סצנה) ובחרו שם אובייקט.");

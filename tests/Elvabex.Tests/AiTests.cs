@@ -59,7 +59,7 @@ public class AiTests : IClassFixture<SiteFixture>
 
     static int Count(object drawn) => (int)drawn.GetType().GetField("Count")!.GetValue(drawn)!;
 
-    // ----- issue 12: the AI image tools and the server assistant --------------------------------------------
+    // ----- the AI image tools and the server assistant --------------------------------------------
 
     [Fact]
     public void Image_tools_plot_the_square_and_draw_or_attach_the_answer()
@@ -237,7 +237,7 @@ public class AiTests : IClassFixture<SiteFixture>
         finally { SiteServer.Paid = false; }
     }
 
-    // ----- issue 13: the person's own assistant ------------------------------------------------------------
+    // ----- the person's own assistant ------------------------------------------------------------
 
     /// <summary>What AiLocal.Tool does on the UI thread, less the pane: the other-drawing tools, and one AiTools.Step a
     /// call on the drawing the request was sent from. (SavedCommands.Tool builds the pane's card: WPF.)</summary>

@@ -258,7 +258,7 @@ public class ImportTests : IClassFixture<SiteFixture>
         Assert.Equal(new double[] { 0, 0 }, (double[])Call("Placement", "ReadOffset", doc.Database));
     }
 
-    // ----- the drawing code (issue 5) ----------------------------------------------------------
+    // ----- the drawing code ----------------------------------------------------------
 
     static Catalog Small() => new()
     {

@@ -76,7 +76,7 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
         return pl;
     }
 
-    // ----- issue 9: project data ---------------------------------------------------------------
+    // ----- project data ---------------------------------------------------------------
 
     [Fact]
     public void Project_data_pull_draws_the_geometry_and_the_tables()
@@ -173,7 +173,7 @@ public class ProjectInfoTests : IClassFixture<SiteFixture>
         Assert.Equal("הפרויקט לא נמצא.", e);
     }
 
-    // ----- issue 10: info, coordinate frame, aerial map, insert a file --------------------------
+    // ----- info, coordinate frame, aerial map, insert a file --------------------------
 
     [Fact]
     public void Info_reads_the_source_the_tags_the_attributes_and_the_coordinates()
