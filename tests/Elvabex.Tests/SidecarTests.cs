@@ -13,7 +13,7 @@ public class SidecarTests
     {
         var dir = new DirectoryInfo(Path.GetDirectoryName(source)!);
         while (!File.Exists(Path.Combine(dir!.FullName, "Elvabex.sln"))) dir = dir.Parent;
-        return Directory.GetFiles(Path.Combine(dir.FullName, "003_ElvabexPlugin", "bin"), "Elvabex.Mcp.dll", SearchOption.AllDirectories)
+        return Directory.GetFiles(Path.Combine(dir.FullName, "Elvabex.Plugin", "bin"), "Elvabex.Mcp.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
     }
 
