@@ -10,7 +10,7 @@ namespace Elvabex.Plugin;
 /// </summary>
 internal sealed class SceneWindow : Window
 {
-    public string Title2, Paper = "A3";
+    public string SheetTitle, Paper = "A3";
     public bool Landscape = true, UsePicked;
     public int Scale;
     public List<double[]>? Picked;                 // map coordinates, when a polyline was picked
@@ -59,7 +59,7 @@ internal sealed class SceneWindow : Window
             Scale = SheetBar.ScaleOf(scales.SelectedItem);
             Paper = papers.SelectedItem as string ?? "A3";
             Landscape = land.IsChecked == true;
-            Title2 = string.IsNullOrWhiteSpace(name.Text) ? title : name.Text.Trim();
+            SheetTitle = string.IsNullOrWhiteSpace(name.Text) ? title : name.Text.Trim();
             UsePicked = picked.IsChecked == true;
             if (poly.IsChecked == true)
             {

@@ -117,7 +117,7 @@ internal static class SheetBar
             scale = window.Scale;
             var request = new SheetRequest
             {
-                Title = window.Title2,
+                Title = window.SheetTitle,
                 Paper = window.Paper,
                 Landscape = window.Landscape,
                 Scale = window.Scale,

@@ -185,7 +185,7 @@ internal static class SheetDb
 		Text(tr, db, ps, sheet, style, "מקרא", head, 3.0);
 		if (keys.Count == 0)
 		{
-			Text(tr, db, ps, sheet, style, "אין שכבות בחלון", Sheet0(p, 0), 2.2);
+			Text(tr, db, ps, sheet, style, "אין שכבות בחלון", LegendAt(p, 0), 2.2);
 			return;
 		}
 		int cap = p.Capacity; // a "more" line takes the last
@@ -196,7 +196,7 @@ internal static class SheetDb
 		for (int i = 0; i < rows.Count; i++)
 		{
 			string key = rows[i].Value;
-			double[] s = Sheet0(p, i);
+			double[] s = LegendAt(p, i);
 			// The swatch sits just left of the slot's edge, the word right-aligned left of the swatch.
 			double[] sw = { s[0] - col - swatch, s[1] - pitch / 2, s[0] - col, s[1] + pitch / 2 };
 			string hatchName = key + " - מילוי"; // buildings_transform's fill layer, when it built that pair
@@ -217,10 +217,10 @@ internal static class SheetDb
 			Text(tr, db, ps, sheet, style, rows[i].Key, new[] { s[0] - col - swatch - 2, s[1] }, 2.2);
 			res.Legend.Add(key);
 		}
-		if (res.LegendCut > 0) Text(tr, db, ps, sheet, style, "ועוד " + res.LegendCut + " שכבות", Sheet0(p, rows.Count), 2.2);
+		if (res.LegendCut > 0) Text(tr, db, ps, sheet, style, "ועוד " + res.LegendCut + " שכבות", LegendAt(p, rows.Count), 2.2);
 	}
 
-	private static double[] Sheet0(SheetPlan p, int i) { double[] s = p.Slot(i); return new[] { s[0], s[1] - 2.75 }; }
+	private static double[] LegendAt(SheetPlan p, int i) { double[] s = p.Slot(i); return new[] { s[0], s[1] - 2.75 }; }
 
 	///<summary>The legend marks take the source layer's own colour and line weight.</summary>
 	private static void Dress(Entity e, LayerTableRecord look) { e.Color = look.Color; e.LineWeight = look.LineWeight; }
