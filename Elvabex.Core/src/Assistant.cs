@@ -174,17 +174,17 @@ public static class Assistant
     public static string? OneLine(string? code)
     {
         if (string.IsNullOrWhiteSpace(code)) return null;
-        string code2 = string.Join(" ", NoComments(code.Replace("\r", "")).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith(";")));
-        if (!code2.StartsWith("(")) return null;
+        string joined = string.Join(" ", NoComments(code.Replace("\r", "")).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith(";")));
+        if (!joined.StartsWith("(")) return null;
         int depth = 0; bool str = false;
-        for (int i = 0; i < code2.Length; i++)
+        for (int i = 0; i < joined.Length; i++)
         {
-            char ch = code2[i];
+            char ch = joined[i];
             if (str) { if (ch == '\\') i++; else if (ch == '"') str = false; continue; }
             if (ch == '"') { str = true; continue; }
             if (ch == '(') depth++; else if (ch == ')' && --depth < 0) return null;
         }
-        return depth == 0 && !str ? code2 : null;
+        return depth == 0 && !str ? joined : null;
     }
 
     /// <summary>The code with each comment, from a semicolon outside a string to the end of its line, left out</summary>

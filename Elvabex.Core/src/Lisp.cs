@@ -229,8 +229,8 @@ namespace Elvabex.Core
         /// reason.</summary>
         public static string Check(string name, string code)
         {
-            string why0 = CheckName(name);
-            if (why0 != null) return why0;
+            string nameWhy = CheckName(name);
+            if (nameWhy != null) return nameWhy;
             if (string.IsNullOrWhiteSpace(code)) return "the code is empty";
             if (code.Length > MaxChars) return "the code is longer than " + MaxChars + " characters";
             // Tab, newline and carriage return are the only control characters allowed; anything

@@ -133,26 +133,26 @@ public static class SiteData
                 Area = Strings(item, "area"),
             };
             if (s.Id is null || s.Name is null) return null;
-            foreach (var raw2 in A(item, "layers"))
+            foreach (var rawLayer in A(item, "layers"))
             {
                 var l = new SubLayer
                 {
-                    Id = Json.Str(raw2, "id"),
-                    Name = Json.Str(raw2, "name"),
-                    Geom = Json.Str(raw2, "geom"),
-                    Default = Json.Bool(raw2, "default"),
-                    Labels = Json.Bool(raw2, "labels"),
-                    MaxSide = D(raw2, "max_side_m"),
-                    Light = ParseStyle(Json.Get(raw2, "style", "light")),
-                    Dark = ParseStyle(Json.Get(raw2, "style", "dark")),
+                    Id = Json.Str(rawLayer, "id"),
+                    Name = Json.Str(rawLayer, "name"),
+                    Geom = Json.Str(rawLayer, "geom"),
+                    Default = Json.Bool(rawLayer, "default"),
+                    Labels = Json.Bool(rawLayer, "labels"),
+                    MaxSide = D(rawLayer, "max_side_m"),
+                    Light = ParseStyle(Json.Get(rawLayer, "style", "light")),
+                    Dark = ParseStyle(Json.Get(rawLayer, "style", "dark")),
                 };
                 if (l.Id is null || l.Name is null || (s.Live && (l.Light is null || l.Dark is null))) return null;
                 s.Layers.Add(l);
             }
-            foreach (var raw2 in A(item, "items"))
-                s.Items.Add(new Item { Id = Json.Str(raw2, "id"), Name = Json.Str(raw2, "name"), Status = Json.Str(raw2, "status") ?? "soon", Note = Json.Str(raw2, "note") });
-            foreach (var raw2 in A(item, "options"))
-                s.Options.Add(new Option { Id = Json.Str(raw2, "id"), Name = Json.Str(raw2, "name"), Default = Json.Bool(raw2, "default") });
+            foreach (var rawItem in A(item, "items"))
+                s.Items.Add(new Item { Id = Json.Str(rawItem, "id"), Name = Json.Str(rawItem, "name"), Status = Json.Str(rawItem, "status") ?? "soon", Note = Json.Str(rawItem, "note") });
+            foreach (var rawOption in A(item, "options"))
+                s.Options.Add(new Option { Id = Json.Str(rawOption, "id"), Name = Json.Str(rawOption, "name"), Default = Json.Bool(rawOption, "default") });
             s.Intervals = A(item, "intervals").OfType<double>().Select(d => (int)d).Where(i => i > 0).ToList();
             s.IntervalDefault = (int)D(item, "interval_default");                                // 0 when absent: no default to declare
             cat.Sources.Add(s);
@@ -180,25 +180,25 @@ public static class SiteData
             };
             if (s.Id is null || s.Name is null) return null;
             foreach (var g in A(item, "groups"))
-                foreach (var raw2 in A(g, "layers"))
+                foreach (var rawLayer in A(g, "layers"))
                 {
                     var l = new SubLayer
                     {
-                        Id = Json.Str(raw2, "id"),
-                        Name = Json.Str(raw2, "name"),
-                        Geom = Json.Str(raw2, "geom"),
+                        Id = Json.Str(rawLayer, "id"),
+                        Name = Json.Str(rawLayer, "name"),
+                        Geom = Json.Str(rawLayer, "geom"),
                         Group = Json.Str(g, "name"),
-                        Labels = Json.Bool(raw2, "labels"),
-                        MaxSide = D(raw2, "max_side_m"),
+                        Labels = Json.Bool(rawLayer, "labels"),
+                        MaxSide = D(rawLayer, "max_side_m"),
                         // what this layer has IS what is drawn: the greyed state is the registry's own,
                         // and the reason rides beside it.
-                        Available = Json.Bool(raw2, "available"),
-                        Unavailable = Json.Str(raw2, "error"),
-                        Origin = Json.Str(raw2, "source"),
-                        Theme = Json.Str(raw2, "theme"),
-                        Sub = Json.Str(raw2, "sub"),
-                        Light = ParseStyle(Json.Get(raw2, "style", "light")),
-                        Dark = ParseStyle(Json.Get(raw2, "style", "dark")),
+                        Available = Json.Bool(rawLayer, "available"),
+                        Unavailable = Json.Str(rawLayer, "error"),
+                        Origin = Json.Str(rawLayer, "source"),
+                        Theme = Json.Str(rawLayer, "theme"),
+                        Sub = Json.Str(rawLayer, "sub"),
+                        Light = ParseStyle(Json.Get(rawLayer, "style", "light")),
+                        Dark = ParseStyle(Json.Get(rawLayer, "style", "dark")),
                     };
                     if (l.Id is null || l.Name is null || l.Light is null || l.Dark is null) return null;
                     s.Layers.Add(l);
@@ -234,8 +234,8 @@ public static class SiteData
                   ?? (fallback is not null ? reg.Find(fallback) : null);
         if (src is null) return new Catalog();
         src.Id = id;                                                // re-filed under the open-data theme id
-        var res2 = new Catalog(); res2.Sources.Add(src);
-        return res2;
+        var byCategory = new Catalog(); byCategory.Sources.Add(src);
+        return byCategory;
 
         static void groupAdd(Source s, SubLayer l) { l.Group = l.Sub ?? l.Group; s.Layers.Add(l); }
     }

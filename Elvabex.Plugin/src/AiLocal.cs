@@ -266,7 +266,7 @@ internal static class AiLocal
             case St.Failed:
                 // Uses the text Install, SignIn or AgyWindow stored; when none exists, a generic
                 // message is shown.
-                text.Text = failure.TryGetValue(p, out var why2) && why2 != null ? why2 : "משהו לא הצליח.";
+                text.Text = failure.TryGetValue(p, out var storedText) && storedText != null ? storedText : "משהו לא הצליח.";
                 text.SetResourceReference(TextBlock.ForegroundProperty, "Error");
                 var row = new WrapPanel();
                 row.Children.Add(Act("לנסות שוב", () => { state[p] = St.Unknown; Check(p); }));

@@ -92,12 +92,12 @@ namespace Elvabex.Plugin
 
             if (tool.Id == "schema")
             {
-                var what2 = new StackPanel();
-                what2.Children.Add(brief);
+                var plan = new StackPanel();
+                plan.Children.Add(brief);
                 var example = Wrap(Theme.Note("למשל: ארבעה בנייני מגורים 24×14 בשורה, חניה ושצ״פ עם עצים. מה שמסומן הוא המגרש."));
                 example.Margin = new Thickness(0, 6, 0, 0);
-                what2.Children.Add(example);
-                body.Children.Add(Theme.Section("מה לתכנן", what2));
+                plan.Children.Add(example);
+                body.Children.Add(Theme.Section("מה לתכנן", plan));
                 body.Children.Add(Theme.Section("מודל", Radios("model", AiImage.SchemaModels, model, v => { model = v; })));
 
                 var rulesBox = new StackPanel();

@@ -220,9 +220,9 @@ internal static class InsertRun
         double[] at;
         if (solved.AnchorItm != null)
         {
-            var fromDialog = Offset(doc, solved.AnchorItm, out var save2);
+            var fromDialog = Offset(doc, solved.AnchorItm, out var saveFromDialog);
             if (fromDialog == null) return;
-            if (save2) WriteOffset(db, fromDialog);
+            if (saveFromDialog) WriteOffset(db, fromDialog);
             at = Itm.FromItm(solved.AnchorItm, fromDialog);
         }
         else

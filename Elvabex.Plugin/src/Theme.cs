@@ -77,8 +77,8 @@ namespace Elvabex.Plugin
             {
                 try
                 {
-                    int dark2 = 2;
-                    DwmSetWindowAttribute(new WindowInteropHelper(w).Handle, 33, ref dark2, 4);
+                    int round = 2;
+                    DwmSetWindowAttribute(new WindowInteropHelper(w).Handle, 33, ref round, 4);
                 }
                 catch
                 {
