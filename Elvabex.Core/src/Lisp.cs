@@ -333,8 +333,9 @@ namespace Elvabex.Core
                     if (t.StartsWith("(") || t.StartsWith("!")) return "AutoLISP inside a command's text is not allowed";
                     // Every text argument is checked, not only the first, so a later "XREF" after
                     // "_.LINE" is also refused.
-                    if (BlockedInTool(t)) return t.TrimStart('_', '.', '-', '\'', '+').ToUpperInvariant() + " is not allowed in a saved command";
-                    if (DeniedSysvars.Contains(t.TrimStart('_', '.', '-', '\'', '+'))) return t.TrimStart('_', '.', '-', '\'', '+').ToUpperInvariant() + " may not be changed by a saved command";
+                    string bare = t.TrimStart('_', '.', '-', '\'', '+');
+                    if (BlockedInTool(t)) return bare.ToUpperInvariant() + " is not allowed in a saved command";
+                    if (DeniedSysvars.Contains(bare)) return bare.ToUpperInvariant() + " may not be changed by a saved command";
                 }
             }
             else if (h == "SETVAR")

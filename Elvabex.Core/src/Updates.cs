@@ -127,8 +127,7 @@ namespace Elvabex.Core
                 {
                     // The snapshot is taken before asking, so uses counted while the request is
                     // out are not in sent and stay in the file after UsageSent.
-                    var sent = UsageSnapshot().OrderBy(kv => kv.Key, StringComparer.Ordinal)
-                        .Take(60).ToDictionary(kv => kv.Key, kv => kv.Value);
+                    var sent = FirstSixty(UsageSnapshot()).ToDictionary(kv => kv.Key, kv => kv.Value);
                     var answer = ask(UsageQuery(sent));
                     // Only a reply with ok true changes anything. Any other reply keeps the cached
                     // values and leaves the timestamp as it was, so the next Check asks again.
@@ -287,8 +286,13 @@ namespace Elvabex.Core
         {
             // Pairs are sorted ordinally before the first sixty are taken: {B:2, A:5} becomes
             // "A:5,B:2".
-            return string.Join(",", d.OrderBy(kv => kv.Key, StringComparer.Ordinal)
-                .Take(60).Select(kv => kv.Key + ":" + kv.Value));
+            return string.Join(",", FirstSixty(d).Select(kv => kv.Key + ":" + kv.Value));
+        }
+
+        // The pairs one check sends and then takes away: the first sixty by name.
+        private static IEnumerable<KeyValuePair<string, int>> FirstSixty(Dictionary<string, int> d)
+        {
+            return d.OrderBy(kv => kv.Key, StringComparer.Ordinal).Take(60);
         }
 
         // Takes away what was just sent; counts that came in since stay.
