@@ -326,7 +326,13 @@ namespace Elvabex.Core
                 // a text starting with ( would be code this reader has not seen, so it stops here.
                 foreach (var a in l.Skip(1))
                 {
-                    var ts = a as Str; if (ts == null) continue;
+                    var ts = a as Str;
+                    // Text joined from written pieces is checked as the text it makes, so
+                    // (strcat "XR" "EF") is read as XREF.
+                    var al = a as List<object>;
+                    if (al != null && al.Count > 1 && IsSym(al[0], "STRCAT") && al.Skip(1).All(x => x is Str))
+                        ts = new Str(string.Concat(al.Skip(1).Select(x => ((Str)x).Value)));
+                    if (ts == null) continue;
                     string t = ts.Value.Trim();
                     // Text starting with ( or ! at a command prompt is evaluated by AutoCAD as
                     // AutoLISP, so such text is refused.

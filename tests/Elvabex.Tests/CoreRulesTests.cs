@@ -64,6 +64,7 @@ public class CoreRulesTests
     [InlineData("Go2", Go + "(command p))", "the command's name as text")]
     [InlineData("Go2", Go + "(command \"_.LINE\" p \"(load x)\"))", "AutoLISP inside a command's text")]
     [InlineData("Go2", Go + "(command \"_.LINE\" p \"\" \"-xref\"))", "XREF is not allowed")]
+    [InlineData("Go2", Go + "(command \"_.LINE\" p \"\" (strcat \"-XR\" \"EF\")))", "XREF is not allowed")]
     [InlineData("Go2", Go + "(command \"FILEDIA\" 0))", "FILEDIA may not be changed")]
     [InlineData("Go2", Go + "(setvar \"secureload\" 0))", "SECURELOAD may not be changed")]
     [InlineData("Go2", Go + "(setvar v 0))", "setvar needs")]
